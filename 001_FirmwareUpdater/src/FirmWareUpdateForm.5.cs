@@ -757,7 +757,7 @@ namespace Firmware_Updater
 
                 // In UI mode the user closes the window. Otherwise closetimer ends the run and
                 // leads to CloseTimeout.
-                if (mode == PROGRAM_MODE.UI)
+                if (mode == Modes.UI)
                 {
                     btn_close.Enabled = true;
                     setUpdatebtnEnabled();
@@ -815,7 +815,7 @@ namespace Firmware_Updater
 
         private void btn_close_Click(object sender, EventArgs e)
         {
-            if (mode == PROGRAM_MODE.UI)
+            if (mode == Modes.UI)
             {
                 this.Fm.Close();
             }
@@ -973,7 +973,7 @@ namespace Firmware_Updater
                 timer.Stop();
             }
             timer.Dispose();
-            if (mode == PROGRAM_MODE.UI)
+            if (mode == Modes.UI)
             {
                 // Logs are dumped and renamed only when count is 0. Outside UI mode the log is
                 // deleted instead.
@@ -1018,7 +1018,7 @@ namespace Firmware_Updater
                 AddToUpdateInfoTable("ic_statusCritical_normal_16", "UPDATE_ERROR");
                 this.MyProgressBar.ForeColor = Color.FromArgb(136, 136, 136);
 
-                if (mode == PROGRAM_MODE.UI)
+                if (mode == Modes.UI)
                 {
                     btn_close.Enabled = true;
                     setUpdatebtnEnabled();
@@ -1026,7 +1026,7 @@ namespace Firmware_Updater
             }
             // ExitCode is set outside the lock. Outside UI mode closetimer then runs CloseTimeout.
             Environment.ExitCode = USER_ERR_UPDATE;
-            if (mode != PROGRAM_MODE.UI)
+            if (mode != Modes.UI)
             {
                 closetimer.Start();
             }
@@ -1099,7 +1099,7 @@ namespace Firmware_Updater
             Logger.LogLine("RegisterUsbDeviceNotification");
             DevBroadcastDeviceinterface devBroadcastDeviceInterface = new DevBroadcastDeviceinterface
             {
-                dbcc_devicetype = DbtDevtypDeviceinterface,
+                dbcc_devicetype = DBT_DEVTYP_DEVICEINTERFACE,
                 dbcc_reserved = 0,
                 dbcc_classguid = GUID_DEVINTERFACE_USB_HUB
 		    };

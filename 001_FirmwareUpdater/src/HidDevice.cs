@@ -77,6 +77,11 @@ namespace Firmware_Updater
             return false;
         }
 
+        public bool openDevice()
+        {
+            return openDevice(0);
+        }
+
         public virtual bool closeDevice()
         {
             return false;

@@ -1,0 +1,114 @@
+/*
+ * Stand-in for the monitor hardware: the shared simulated monitor state behind every vendor
+ * library stand-in in this folder (libfwsim.so). Not vendor code.
+ *
+ * FWSIM names a plain text description of one or more monitors; without it no monitor exists.
+ * FWSIM_OUT names a folder; each part's flash is saved there as <name>_<category><index>.bin
+ * whenever a device finishes a write sequence (and at sim_save), so a run can be compared byte for
+ * byte with the package's image.
+ *
+ * Description format (one [monitor] block per monitor, '#' starts a comment):
+ *   [monitor]
+ *   name = UP2720Q            file name prefix in FWSIM_OUT
+ *   bridge = MCHP 0x0424 0x2734   type (TI | MCHP | MCHP_SEC | RTK), USB VID, PID
+ *   manufacturer = b          VCP 0xFD low byte (a character)
+ *   model_id = 0x07           VCP 0xFE low byte (MODEL_MAPPING key)
+ *   controller = 0x05         VCP 0xC8 low byte
+ *   firmware = 0x43 0x07      VCP 0xC9 high and low byte
+ *   scaler = RTD2775TZ-VDL-CG vendor table 0xFE; also the master scaler part (category scaler 0)
+ *   panel = 0x01              vendor table 0xFC
+ *   pd_chip = TI TPS65987D    vendor table 0xFB (rest of the line)
+ *   service_tag = ABC1234     scaler item 0x06
+ *   part = <category> <index> <chip> [key=value ...]
+ *       category: mcu tbt hub scaler camera codec pd (DDC categories 0..5; pd has none)
+ *       keys: version=TEXT function=N vid=0xNNNN pid=0xNNNN serial=TEXT addr=0xNN size=N
+ *   Any other key=value line is kept in the monitor's extra table (sim_get) for devices to read.
+ *
+ * Bus model: every bridge ends in sim_i2c_write / sim_i2c_read on a 7-bit address of one monitor.
+ * 0x37 (DDC/CI) and 0x3E are answered by the core; every other address goes to the part whose
+ * device (SIM_DEVICE below) answers on it. A device returns 0 for ACK, non-zero for NACK.
+ */
+#ifndef FWSIM_H
+#define FWSIM_H
+
+#define SIM_MAX_PARTS 16
+#define SIM_MAX_MONITORS 8
+#define SIM_MAX_EXTRA 16
+
+typedef struct sim_monitor sim_monitor;
+typedef struct sim_part sim_part;
+
+typedef struct sim_device {
+    const char *chip;          /* chip name as written in a part line */
+    unsigned char addr;        /* default 7-bit I2C address, 0 = not on the I2C bus */
+    int flash_size;            /* flash bytes, erased (0xFF) at load; part size= overrides */
+    int (*i2c_write)(sim_monitor *m, sim_part *p, const unsigned char *buf, int len);
+    int (*i2c_read)(sim_monitor *m, sim_part *p, unsigned char *buf, int len);
+    /* optional DDC/CI hooks for items of this part: get returns the payload length (or -1 for
+       the core's default answer), set returns 0 when taken */
+    int (*ddc_get)(sim_monitor *m, sim_part *p, int item, unsigned char *out);
+    int (*ddc_set)(sim_monitor *m, sim_part *p, int item, const unsigned char *val, int n);
+} sim_device;
+
+struct sim_part {
+    char category[16];
+    int index;
+    char chip[32];
+    char version[32];
+    char serial[32];
+    int function;
+    unsigned vid, pid;
+    unsigned char addr;
+    unsigned char *flash;
+    int flash_size;
+    unsigned char items[16][32];  /* DDC item values set by the host */
+    int item_len[16];
+    const sim_device *dev;
+    void *state;                  /* device-private, owned by the device */
+};
+
+struct sim_monitor {
+    char name[32];
+    char bridge[16];
+    unsigned vid, pid;
+    char manufacturer;
+    unsigned char model_id, controller, fw_hi, fw_lo, panel;
+    char scaler[32];
+    char pd_chip[32];
+    char service_tag[16];
+    int isp_mode;                 /* scaler ISP mode entered */
+    sim_part parts[SIM_MAX_PARTS];
+    int nparts;
+    char extra_key[SIM_MAX_EXTRA][32];
+    char extra_val[SIM_MAX_EXTRA][64];
+    int nextra;
+    void *state;                  /* per-monitor core state */
+};
+
+/* register a device at load time: SIM_DEVICE(name) { .chip = "...", ... }; */
+void sim_register(const sim_device *d);
+#define SIM_DEVICE(var) \
+    static const sim_device var; \
+    __attribute__((constructor)) static void var##_register(void) { sim_register(&var); } \
+    static const sim_device var =
+
+int sim_monitor_count(void);
+sim_monitor *sim_monitor_at(int i);
+/* the index-th monitor (0-based) behind bridges of this type and VID/PID (vid/pid 0 = any) */
+sim_monitor *sim_find_bridge(const char *type, unsigned vid, unsigned pid, int index);
+int sim_count_bridge(const char *type, unsigned vid, unsigned pid);
+/* the part of a category and index, or with this chip name (NULL when absent) */
+sim_part *sim_part_get(sim_monitor *m, const char *category, int index);
+sim_part *sim_part_chip(sim_monitor *m, const char *chip);
+/* a part found by its USB VID/PID, over all monitors */
+sim_part *sim_find_usb(unsigned vid, unsigned pid, sim_monitor **owner);
+const char *sim_get(sim_monitor *m, const char *key);   /* extra key, NULL when absent */
+
+int sim_i2c_write(sim_monitor *m, unsigned char addr7, const unsigned char *buf, int len);
+int sim_i2c_read(sim_monitor *m, unsigned char addr7, unsigned char *buf, int len);
+
+/* write a part's flash to FWSIM_OUT/<name>_<category><index>.bin */
+void sim_save(sim_monitor *m, sim_part *p);
+void sim_log(const char *fmt, ...);   /* to stderr when FWSIM_TRACE is set */
+
+#endif
