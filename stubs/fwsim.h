@@ -22,14 +22,32 @@
  *   part = <category> <index> <chip> [key=value ...]
  *       category: mcu tbt hub scaler camera codec pd (DDC categories 0..5; pd has none)
  *       keys: version=TEXT function=N vid=0xNNNN pid=0xNNNN serial=TEXT addr=0xNN size=N
- *   Any other key=value line is kept in the monitor's extra table (sim_get) for devices to read.
+ *   Any other key=value line is kept in the monitor's extra table (sim_get) for devices to read,
+ *   e.g. release = 0x0102 (TI bridge release number), rtk_key_len = 16 (the one key length an
+ *   RTK bridge's handshake accepts, default 16).
  *
  * Bus model: every bridge ends in sim_i2c_write / sim_i2c_read on a 7-bit address of one monitor.
  * 0x37 (DDC/CI) and 0x3E are answered by the core; every other address goes to the part whose
  * device (SIM_DEVICE below) answers on it. A device returns 0 for ACK, non-zero for NACK.
+ * A zero-length write is an address probe: ACKed when something answers, the device not called.
+ *
+ * DDC/CI at 0x37: a write is sub-address 0x51, 0x80|n, n bytes, checksum (0x3F XOR the n+1 bytes
+ * before it); a bad sub-address, length or checksum is NACKed. A write of the sub-address alone
+ * is no command. The reply of the last command is read back until the next command (the null
+ * message 6E 80 BE when there is none): VCP get (0xFD manufacturer, 0xFE model_id, 0xC8
+ * controller, 0xC9 firmware, others unsupported) is the standard 11-byte reply; vendor table
+ * and part requests answer 6E, 80|(5+n), opcode, table (0xFE/0xFF), index, category (vendor
+ * code), status (1 answered, 0 not), n payload bytes, checksum (0x50 XOR all before).
+ * Part get answers: the device's ddc_get, else the value last set on the item, else item 0 the
+ * chip, 1 the version (slave scalers: one byte per digit), 3 the function, 6 the serial (scaler 0:
+ * service_tag). Item 8 (prepare for ISP) once set answers {value, 1}. Setting item 2 of scaler 0
+ * sets isp_mode. A set the device's ddc_set refuses is not stored (status 0).
+ * 0x3E (burn-in/factory) ACKs writes.
  */
 #ifndef FWSIM_H
 #define FWSIM_H
+
+#include <stddef.h>
 
 #define SIM_MAX_PARTS 16
 #define SIM_MAX_MONITORS 8
@@ -48,7 +66,11 @@ typedef struct sim_device {
        the core's default answer), set returns 0 when taken */
     int (*ddc_get)(sim_monitor *m, sim_part *p, int item, unsigned char *out);
     int (*ddc_set)(sim_monitor *m, sim_part *p, int item, const unsigned char *val, int n);
+    const unsigned char *addrs;   /* more 7-bit addresses it answers on, 0-terminated (or NULL);
+                                     sim_cur_addr() tells which one a transfer is for */
 } sim_device;
+
+#define SIM_DDC_MAX 32            /* room in ddc_get's out buffer */
 
 struct sim_part {
     char category[16];
@@ -94,7 +116,8 @@ void sim_register(const sim_device *d);
 
 int sim_monitor_count(void);
 sim_monitor *sim_monitor_at(int i);
-/* the index-th monitor (0-based) behind bridges of this type and VID/PID (vid/pid 0 = any) */
+/* the index-th monitor (0-based) behind bridges of this type and VID/PID (type NULL, vid/pid 0 =
+   any) */
 sim_monitor *sim_find_bridge(const char *type, unsigned vid, unsigned pid, int index);
 int sim_count_bridge(const char *type, unsigned vid, unsigned pid);
 /* the part of a category and index, or with this chip name (NULL when absent) */
@@ -110,5 +133,28 @@ int sim_i2c_read(sim_monitor *m, unsigned char addr7, unsigned char *buf, int le
 /* write a part's flash to FWSIM_OUT/<name>_<category><index>.bin */
 void sim_save(sim_monitor *m, sim_part *p);
 void sim_log(const char *fmt, ...);   /* to stderr when FWSIM_TRACE is set */
+
+/* One recursive lock serialises the core; bridges hold it around their own state. */
+void sim_lock(void);
+void sim_unlock(void);
+/* 7-bit address of the transfer being handed to a device (0 outside one) */
+unsigned char sim_cur_addr(void);
+
+/* bridge handles (USBtoI2C OpenDeviceWithID): NULL when no free slot; sim_handle_monitor
+   returns NULL for a handle that is not open */
+void *sim_handle_open(sim_monitor *m);
+sim_monitor *sim_handle_monitor(void *h);
+int sim_handle_close(void *h);          /* 0 when h was open */
+
+/* the one Realtek HID device RtHIDlib has open: the monitor behind an RTK bridge
+   (Open_mutiHID) or a part found by USB VID/PID (Open_HID); Close_HID zeroes it */
+typedef struct sim_rtk_state {
+    sim_monitor *m;
+    sim_part *part;               /* NULL for a bridge */
+    int vdcmd;                    /* HID_vdcmdenable(1) done */
+    int key_ok;                   /* last HID_handshakeauth2 used the accepted key length */
+} sim_rtk_state;
+sim_rtk_state *sim_rtk(void);
+sim_monitor *sim_rtk_current(void);     /* sim_rtk()->m */
 
 #endif

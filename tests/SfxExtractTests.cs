@@ -61,24 +61,24 @@ namespace Tests
             Assert.True(File.Exists(Path.Combine(dest, "S2722QC.UPG")));
             Assert.True(Directory.Exists(logs));
             string args = File.ReadAllLines(Path.Combine(dest, "LogQ.txt")).Single(l => l.StartsWith("args:"));
-            Assert.Equal("args:-n S2722QC -p \"" + Path.Combine(dest, "S2722QC") + "\" -r invoker -e 12 -l -f \"" + logs + "\"", args);
+            Assert.Equal("args:-n S2722QC -p \"C:/Fabrikam/firmware/S2722QC/S2722QC\" -r invoker -e 12 -l -f \"" + logs + "\"", args);
         }
 
         [Theory]
         [InlineData("2.0.0.0", false)]
         [InlineData("1.0.0.0", true)]
         [InlineData("0.9.9.9", true)]
-        public void InstalledUpdaterIsKeptOnlyWhenNewer(string installed, bool replaced)
+        public void InstalledUpdaterIsKeptOnlyWhenNewer_SilentRunInstallsBesideThePackage(string installed, bool replaced)
         {
             string work = TestHelpers.TempDir();
             string src = Path.Combine(work, "P2223HC");
-            string dest = Path.Combine(work, "C:", "Fabrikam", "firmware", "P2223HC");
+            string dest = Path.Combine(work, "installed");
             ChildExe(src, "1.0.0.0");
             ChildExe(dest, installed);
             File.WriteAllText(Path.Combine(src, "note.txt"), "new");
             File.WriteAllText(Path.Combine(dest, "note.txt"), "old");
 
-            int code = TestHelpers.Run(TestHelpers.Sfx, "-n P2223HC -sfxname x", work);
+            int code = TestHelpers.Run(TestHelpers.Sfx, "-n P2223HC -sfxname \"" + Path.Combine(dest, "P2223HC.exe") + "\" -sfxpar -s", work);
 
             Assert.Equal(3, code);
             Assert.Equal(replaced ? "new" : "old", File.ReadAllText(Path.Combine(dest, "note.txt")));

@@ -60,6 +60,43 @@ namespace Tests
         }
     }
 
+    /// <summary>One silent run of the updater on a package and a simulated monitor.</summary>
+    class UpdaterRun
+    {
+        public int Code;
+        public string Report = "";
+        public string Out;
+
+        /// <summary>
+        /// Writes the package and the monitor description into a new folder and runs the updater
+        /// with -l -f there; Report is the ISP report, Out the folder of the saved flash.
+        /// </summary>
+        public UpdaterRun(byte[] package, string description, string args = "-s -u")
+        {
+            string dir = TestHelpers.TempDir();
+            Out = Path.Combine(dir, "out");
+            Directory.CreateDirectory(Out);
+            string pkg = Path.Combine(dir, "pkg");
+            if (package != null) File.WriteAllBytes(pkg + ".UPG", package);
+            var env = new Dictionary<string, string> { { "FWSIM_OUT", Out } };
+            if (description != null)
+            {
+                File.WriteAllText(Path.Combine(dir, "monitor.txt"), description);
+                env["FWSIM"] = Path.Combine(dir, "monitor.txt");
+            }
+            string logs = Path.Combine(dir, "logs");
+            Code = TestHelpers.Run(TestHelpers.Updater, "-n X -p \"" + pkg + "\" -r invoker " + args + " -l -f \"" + logs + "\"", TestHelpers.UpdaterDir, env);
+            string report = Path.Combine(logs, "ISPReport.txt");
+            if (File.Exists(report)) Report = File.ReadAllText(report);
+        }
+
+        /// <summary>The first bytes of a part's saved flash.</summary>
+        public byte[] Flash(string name, int length)
+        {
+            return File.ReadAllBytes(Path.Combine(Out, name + ".bin")).Take(length).ToArray();
+        }
+    }
+
     /// <summary>One image of a package: block header fields and the info bytes it carries.</summary>
     class UpgImage
     {

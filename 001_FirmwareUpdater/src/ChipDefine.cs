@@ -41,8 +41,8 @@ namespace Firmware_Updater
 
         // slave scaler ISP addresses and masks
         IIC_ADDR_1 = 0x10,
-        IIC_ADDR_2 = 0x4A,
+        IIC_ADDR_2 = 0x4F,
         IIC_MASK_1 = 0xFE,
-        IIC_MASK_2 = 0x3A
+        IIC_MASK_2 = 0x3F
     }
 }

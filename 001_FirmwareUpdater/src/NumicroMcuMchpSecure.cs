@@ -1,0 +1,21 @@
+using System.ComponentModel;
+using System.IO;
+
+namespace Firmware_Updater
+{
+    /// <summary>
+    /// NumicroMcu with its image in a Microchip-secure container.
+    /// </summary>
+    class NumicroMcuMchpSecure : NumicroMcu
+    {
+        public NumicroMcuMchpSecure(ref HidDevice hiddev, byte addr) : base(ref hiddev, addr)
+        {
+        }
+
+        public override bool Update(ref BackgroundWorker worker, ref BinaryReader binreader, BinFileInfo bin, int progress_start, int progress_end)
+        {
+            BinaryReader plain = MchpUnwrap(binreader, ref bin);
+            return plain != null && base.Update(ref worker, ref plain, bin, progress_start, progress_end);
+        }
+    }
+}

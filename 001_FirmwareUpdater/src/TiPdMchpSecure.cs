@@ -1,0 +1,29 @@
+namespace Firmware_Updater
+{
+    using System.IO;
+
+    /// <summary>
+    /// TiPd with its image in a Microchip-secure container (firmware 0 is the plain image).
+    /// </summary>
+    internal class TiPdMchpSecure : TiPd
+    {
+        public TiPdMchpSecure(ref HidDevice hiddev, bool devOpened, bool reset, byte slaveAddr) : base(ref hiddev, devOpened, reset, slaveAddr)
+        {
+        }
+
+        public override bool getImage(ref BinaryReader binreader, int binLength)
+        {
+            byte[] container = binreader.ReadBytes(binLength);
+            image = null;
+            if (container.Length == binLength && MchpIspApi.QOpenFirmwareImage_API(container, (uint)container.Length) == 0)
+            {
+                image = new byte[MchpIspApi.QGetFirmwareActualBytes(0)];
+                if (MchpIspApi.QGetOriginalFirmWare(0, image) != 0)
+                    image = null;
+                MchpIspApi.QCloseFirmwareImage_API();
+            }
+            Logger.LogLine("Microchip secure PD image " + (image == null ? "refused" : image.Length + " bytes"));
+            return image != null;
+        }
+    }
+}
