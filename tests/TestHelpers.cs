@@ -90,10 +90,18 @@ namespace Tests
             if (File.Exists(report)) Report = File.ReadAllText(report);
         }
 
-        /// <summary>The first bytes of a part's saved flash.</summary>
-        public byte[] Flash(string name, int length)
+        /// <summary>Bytes of a part's saved flash.</summary>
+        public byte[] Flash(string name, int offset, int length)
         {
-            return File.ReadAllBytes(Path.Combine(Out, name + ".bin")).Take(length).ToArray();
+            string path = Path.Combine(Out, name + ".bin");
+            return File.Exists(path) ? File.ReadAllBytes(path).Skip(offset).Take(length).ToArray() : null;
+        }
+
+        /// <summary>A [monitor] block of the simulated monitor's description.</summary>
+        public static string Monitor(string name, string bridge, int modelId, string scaler, string extra = "", int controller = 5)
+        {
+            return "[monitor]\nname = " + name + "\nbridge = " + bridge + "\nmodel_id = " + modelId + "\ncontroller = " + controller +
+                "\nfirmware = 0x43 0x07\nscaler = " + scaler + "\npanel = 0x01\nservice_tag = ABC1234\n" + extra + "\n";
         }
     }
 
@@ -187,7 +195,7 @@ namespace Tests
         }
 
         /// <summary>Scaler info: model, version, panels, PD byte and, if given, the bin type.</summary>
-        public static UpgImage Scaler(byte type, string chip, string model, string version, byte[] panels, byte pd, byte[] data, int binType = -1)
+        public static UpgImage Scaler(byte type, string chip, string model, string version, byte[] panels, byte pd, byte[] data, int binType = -1, byte secure = 0, int flash = 0)
         {
             List<byte> info = new List<byte>();
             info.AddRange(Encoding.ASCII.GetBytes(model));
@@ -196,7 +204,56 @@ namespace Tests
             info.Add(pd);
             List<byte> lens = new List<byte> { (byte)model.Length, (byte)version.Length, (byte)panels.Length, 1 };
             if (binType >= 0) { info.Add((byte)binType); lens.Add(1); }
-            return new UpgImage { Type = type, Chip = chip, Data = data, InfoAddr = data.Length, Info = info.ToArray(), InfoLengths = lens.ToArray() };
+            return new UpgImage { Type = type, Chip = chip, Data = data, InfoAddr = data.Length, Info = info.ToArray(), InfoLengths = lens.ToArray(), Secure = secure, FlashStart = flash };
+        }
+
+        public static uint Crc32(IEnumerable<byte> data)
+        {
+            uint c = 0xFFFFFFFF;
+            foreach (byte b in data)
+            {
+                c ^= b;
+                for (int k = 0; k < 8; k++) c = (c >> 1) ^ (0xEDB88320 & (uint)-(int)(c & 1));
+            }
+            return ~c;
+        }
+
+        /// <summary>The Microchip-secure container: "MCHS", count, then address, length, data, CRC-32.</summary>
+        public static byte[] Mchs(params KeyValuePair<int, byte[]>[] firmwares)
+        {
+            List<byte> b = new List<byte>(Encoding.ASCII.GetBytes("MCHS"));
+            b.AddRange(BitConverter.GetBytes(firmwares.Length));
+            foreach (var fw in firmwares)
+            {
+                b.AddRange(BitConverter.GetBytes(fw.Key));
+                b.AddRange(BitConverter.GetBytes(fw.Value.Length));
+                b.AddRange(fw.Value);
+                b.AddRange(BitConverter.GetBytes(Crc32(fw.Value)));
+            }
+            return b.ToArray();
+        }
+
+        /// <summary>
+        /// The Realtek-secure layout: 64 KiB blocks with their target and a signature of CRC-32s
+        /// over key, target and each 4 KiB piece, then the 64-byte key.
+        /// </summary>
+        public static byte[] RtkSecure(byte[] key, params KeyValuePair<int, byte[]>[] blocks)
+        {
+            List<byte> b = new List<byte>();
+            foreach (var blk in blocks)
+            {
+                b.AddRange(BitConverter.GetBytes(blk.Key));
+                b.AddRange(blk.Value);
+                for (int i = 0; i < 16; i++)
+                    b.AddRange(BitConverter.GetBytes(Crc32(key.Concat(BitConverter.GetBytes(blk.Key)).Concat(blk.Value.Skip(4096 * i).Take(4096)))));
+            }
+            b.AddRange(key);
+            return b.ToArray();
+        }
+
+        public static KeyValuePair<int, byte[]> At(int address, byte[] data)
+        {
+            return new KeyValuePair<int, byte[]>(address, data);
         }
 
         public static byte[] Pattern(int length, int seed)
