@@ -27,9 +27,15 @@ static int is_codec(sim_part *p)
     return !strcmp(p->chip, "CX20889");
 }
 
+/* parts whose version is text, not two hex bytes */
+static int text_version(sim_part *p)
+{
+    return is_codec(p) || !strcmp(p->chip, "RTD1295PB-VB0-CG");
+}
+
 static int on_usb(sim_part *p, unsigned vid, unsigned pid)
 {
-    if (!p->flash || (strcmp(p->chip, "RTS5409S") && strcmp(p->chip, "RTS5488") && !is_codec(p)))
+    if (!p->flash || (strcmp(p->chip, "RTS5409S") && strcmp(p->chip, "RTS5488") && !text_version(p)))
         return 0;
     if (is_codec(p) && p->item_len[2] && !p->items[2][0])
         return 0;
@@ -68,7 +74,7 @@ int HID_gethubversion(unsigned char *ver, unsigned char *sub)
 {
     sim_lock();
     bank *b = opened();
-    if (b && is_codec(b->p)) {
+    if (b && text_version(b->p)) {
         strncpy((char *)ver, b->p->version, 15);
         ver[15] = 0;
     } else if (b) {
@@ -142,7 +148,7 @@ int HID_reset2flash(void)
     bank *b = opened();
     int r = !b ? 1 : !b->verified ? 2 : 0;
     if (!r) {
-        usb_flashed_version(b->p, !is_codec(b->p));
+        usb_flashed_version(b->p, !text_version(b->p));
         b->erased = b->verified = 0;
         memset(sim_rtk(), 0, sizeof(sim_rtk_state));
     }
