@@ -3,7 +3,6 @@ namespace Firmware_Updater
     using System;
     using System.ComponentModel;
     using System.IO;
-    using System.Text;
 
     /// <summary>
     /// CX20889 USB audio codec. Its firmware EEPROM is written through the codec's HID interface
@@ -31,23 +30,17 @@ namespace Firmware_Updater
         /// </summary>
         public bool Version(ref MonitorInfo Monitor, int index)
         {
-            byte[] ver = new byte[16];
-            if (!hid.ReadVersion(ver, new byte[16]))
+            string version = hid.TextVersion();
+            if (version == null)
                 return false;
-            Monitor.codecs[index].version = Encoding.ASCII.GetString(ver).Split('\0')[0];
+            Monitor.codecs[index].version = version;
             return true;
         }
 
         public override bool Update(ref BackgroundWorker worker, ref BinaryReader binreader, BinFileInfo bin, int progress_start, int progress_end)
         {
             Logger.LogLine("CxAudio Update:" + DateTime.Now.ToString("HH:mm:ss tt"));
-            byte[] image = binreader.ReadBytes(bin.Imagelength);
-            if (image.Length != bin.Imagelength)
-            {
-                FirmWareUpdateForm.runWorkerResult |= FirmWareUpdateForm.ERR_UPDATE;
-                return false;
-            }
-            bool ret = hid.Flash((uint)bin.flashStartAddr, image, ref worker, progress_start, progress_end);
+            bool ret = hid.Flash(ref binreader, bin, ref worker, progress_start, progress_end);
             Logger.LogLine("CxAudio Update End:" + DateTime.Now.ToString("HH:mm:ss tt"));
             return ret;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.IO;
-using System.Text;
 
 namespace Firmware_Updater
 {
@@ -22,23 +21,17 @@ namespace Firmware_Updater
 
         public override bool Version(ref MonitorInfo Monitor, int index)
         {
-            byte[] ver = new byte[16];
-            if (!hid.ReadVersion(ver, new byte[16]))
+            string version = hid.TextVersion();
+            if (version == null)
                 return false;
-            Monitor.mcus[index].version = Encoding.ASCII.GetString(ver).Split('\0')[0];
+            Monitor.mcus[index].version = version;
             return true;
         }
 
         public override bool Update(ref BackgroundWorker worker, ref BinaryReader binreader, BinFileInfo bin, int progress_start, int progress_end)
         {
             Logger.LogLine("RtdMcu Update:" + DateTime.Now.ToString("HH:mm:ss tt"));
-            byte[] image = binreader.ReadBytes(bin.Imagelength);
-            if (image.Length != bin.Imagelength)
-            {
-                FirmWareUpdateForm.runWorkerResult |= FirmWareUpdateForm.ERR_UPDATE;
-                return false;
-            }
-            return hid.Flash((uint)bin.flashStartAddr, image, ref worker, progress_start, progress_end);
+            return hid.Flash(ref binreader, bin, ref worker, progress_start, progress_end);
         }
     }
 }

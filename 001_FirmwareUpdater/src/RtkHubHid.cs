@@ -51,6 +51,30 @@ namespace Firmware_Updater
             return result == 0;
         }
 
+        /// <summary>
+        /// The version as text up to the first zero, as the codec and the RTD1295 report it; null
+        /// when it can't be read.
+        /// </summary>
+        internal string TextVersion()
+        {
+            byte[] ver = new byte[16];
+            return ReadVersion(ver, new byte[16]) ? Encoding.ASCII.GetString(ver).Split('\0')[0] : null;
+        }
+
+        /// <summary>
+        /// Reads bin's image from the package and flashes it at its flash start address.
+        /// </summary>
+        internal bool Flash(ref BinaryReader binreader, BinFileInfo bin, ref BackgroundWorker worker, int progress_start, int progress_end)
+        {
+            byte[] data = binreader.ReadBytes(bin.Imagelength);
+            if (data.Length != bin.Imagelength)
+            {
+                FirmWareUpdateForm.runWorkerResult |= FirmWareUpdateForm.ERR_UPDATE;
+                return false;
+            }
+            return Flash((uint)bin.flashStartAddr, data, ref worker, progress_start, progress_end);
+        }
+
         public override bool Update(ref BackgroundWorker worker, ref BinaryReader binreader, int binLength, int progress_start, int progress_end)
         {
             Logger.LogLine("RtkHubHid Update:" + DateTime.Now.ToString("HH:mm:ss tt"));
