@@ -19,7 +19,6 @@ static const sim_device *devices[MAX_DEVICES];
 static int ndevices;
 static sim_monitor mons[SIM_MAX_MONITORS];
 static int nmons, loaded;
-static unsigned char cur_addr;
 static sim_rtk_state rtk;
 static struct { sim_monitor *m; int used; } handles[MAX_HANDLES];
 
@@ -30,7 +29,6 @@ static const char *ddc_cats[] = { "mcu", "tbt", "hub", "scaler", "camera", "code
 
 void sim_lock(void) { pthread_mutex_lock(&lock); }
 void sim_unlock(void) { pthread_mutex_unlock(&lock); }
-unsigned char sim_cur_addr(void) { return cur_addr; }
 
 void sim_log(const char *fmt, ...)
 {
@@ -450,9 +448,6 @@ static sim_part *at_addr(sim_monitor *m, unsigned char addr)
             continue;
         if (p->addr == addr)
             return p;
-        for (const unsigned char *a = p->dev->addrs; a && *a; a++)
-            if (*a == addr)
-                return p;
     }
     return NULL;
 }
@@ -469,11 +464,8 @@ int sim_i2c_write(sim_monitor *m, unsigned char addr7, const unsigned char *buf,
             r = ddc_write(m, buf, len);
         else if (addr7 == 0x3E)
             r = 0;
-        else if ((p = at_addr(m, addr7)) && p->dev->i2c_write) {
-            cur_addr = addr7;
+        else if ((p = at_addr(m, addr7)) && p->dev->i2c_write)
             r = len == 0 ? 0 : p->dev->i2c_write(m, p, buf, len);
-            cur_addr = 0;
-        }
         if (r)
             sim_log("%s NACK at %02X", m->name, addr7);
     }
@@ -490,11 +482,8 @@ int sim_i2c_read(sim_monitor *m, unsigned char addr7, unsigned char *buf, int le
         sim_part *p;
         if (addr7 == 0x37)
             r = ddc_read(m, buf, len);
-        else if ((p = at_addr(m, addr7)) && p->dev->i2c_read) {
-            cur_addr = addr7;
+        else if ((p = at_addr(m, addr7)) && p->dev->i2c_read)
             r = p->dev->i2c_read(m, p, buf, len);
-            cur_addr = 0;
-        }
         if (r)
             sim_log("%s NACK at %02X (read)", m->name, addr7);
         else

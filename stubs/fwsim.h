@@ -66,8 +66,6 @@ typedef struct sim_device {
        the core's default answer), set returns 0 when taken */
     int (*ddc_get)(sim_monitor *m, sim_part *p, int item, unsigned char *out);
     int (*ddc_set)(sim_monitor *m, sim_part *p, int item, const unsigned char *val, int n);
-    const unsigned char *addrs;   /* more 7-bit addresses it answers on, 0-terminated (or NULL);
-                                     sim_cur_addr() tells which one a transfer is for */
 } sim_device;
 
 #define SIM_DDC_MAX 32            /* room in ddc_get's out buffer */
@@ -137,8 +135,6 @@ void sim_log(const char *fmt, ...);   /* to stderr when FWSIM_TRACE is set */
 /* One recursive lock serialises the core; bridges hold it around their own state. */
 void sim_lock(void);
 void sim_unlock(void);
-/* 7-bit address of the transfer being handed to a device (0 outside one) */
-unsigned char sim_cur_addr(void);
 
 /* bridge handles (USBtoI2C OpenDeviceWithID): NULL when no free slot; sim_handle_monitor
    returns NULL for a handle that is not open */
