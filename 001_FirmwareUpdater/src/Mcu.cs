@@ -16,6 +16,23 @@ namespace Firmware_Updater
         public abstract bool Update(ref BackgroundWorker worker, ref BinaryReader binreader, BinFileInfo bin, int progress_start, int progress_end);
 
         /// <summary>
+        /// Firmware 0 of a Microchip-secure container, the plain image; null when the library
+        /// refuses the container. The PD's Microchip-secure class unwraps its image with it too.
+        /// </summary>
+        internal static byte[] MchpPlain(byte[] container)
+        {
+            byte[] plain = null;
+            if (MchpIspApi.QOpenFirmwareImage_API(container, (uint)container.Length) == 0)
+            {
+                plain = new byte[MchpIspApi.QGetFirmwareActualBytes(0)];
+                if (MchpIspApi.QGetOriginalFirmWare(0, plain) != 0)
+                    plain = null;
+                MchpIspApi.QCloseFirmwareImage_API();
+            }
+            return plain;
+        }
+
+        /// <summary>
         /// Reads the container (bin.Imagelength bytes) and returns a reader over its first
         /// firmware, with bin replaced by a copy that has the plain length. The header's flash
         /// start address still applies. Null, with ERR_UPDATE set, when the container is refused.
@@ -23,14 +40,7 @@ namespace Firmware_Updater
         protected static BinaryReader MchpUnwrap(BinaryReader binreader, ref BinFileInfo bin)
         {
             byte[] container = binreader.ReadBytes(bin.Imagelength);
-            byte[] plain = null;
-            if (container.Length == bin.Imagelength && MchpIspApi.QOpenFirmwareImage_API(container, (uint)container.Length) == 0)
-            {
-                plain = new byte[MchpIspApi.QGetFirmwareActualBytes(0)];
-                if (MchpIspApi.QGetOriginalFirmWare(0, plain) != 0)
-                    plain = null;
-                MchpIspApi.QCloseFirmwareImage_API();
-            }
+            byte[] plain = container.Length == bin.Imagelength ? MchpPlain(container) : null;
             if (plain == null)
             {
                 Logger.LogLine("Microchip secure MCU image refused");

@@ -14,14 +14,7 @@ namespace Firmware_Updater
         public override bool getImage(ref BinaryReader binreader, int binLength)
         {
             byte[] container = binreader.ReadBytes(binLength);
-            image = null;
-            if (container.Length == binLength && MchpIspApi.QOpenFirmwareImage_API(container, (uint)container.Length) == 0)
-            {
-                image = new byte[MchpIspApi.QGetFirmwareActualBytes(0)];
-                if (MchpIspApi.QGetOriginalFirmWare(0, image) != 0)
-                    image = null;
-                MchpIspApi.QCloseFirmwareImage_API();
-            }
+            image = container.Length == binLength ? Mcu.MchpPlain(container) : null;
             Logger.LogLine("Microchip secure PD image " + (image == null ? "refused" : image.Length + " bytes"));
             return image != null;
         }
