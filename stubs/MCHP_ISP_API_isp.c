@@ -6,7 +6,7 @@
  * L bytes, uint32 LE CRC-32 (zlib) of them; a bad magic, length or CRC refuses it. Chunks are
  * 4096 bytes (the last padded with 0xFF) at SPI address + 4096 * chunk; writing one erases its
  * 4 KiB sector, so chunk addresses must be sector-aligned and inside the flash.
- * Calls return 0 on success, except the ones returning a count, address or the all-FF flag.
+ * Calls return 0 on success, except the ones returning a count or an address.
  */
 #include <stdlib.h>
 #include <string.h>
@@ -98,15 +98,6 @@ unsigned QGetOriginalChunkData_API(unsigned fw, unsigned c, unsigned char *buf)
 unsigned QGetSPIAddrOfThisChunk_API(unsigned fw, unsigned c)
 {
     return fw < nfw ? fws[fw].addr + c * CHUNK : 0;
-}
-
-unsigned QCheckIsThisChunkAllFF_API(unsigned fw, unsigned c)
-{
-    unsigned n = chunk_len(fw, c);
-    for (unsigned i = 0; i < n; i++)
-        if (fws[fw].data[c * CHUNK + i] != 0xFF)
-            return 0;
-    return n != 0;
 }
 
 void QSetHIDHandle(void *h)

@@ -77,5 +77,18 @@ namespace Tests
             Assert.Equal(secWithInfo, run.Flash("AW5520QF-B_mcu0", 0, sec.Length));
             Assert.Equal(2, run.Report.Split('\n').Count(l => l.StartsWith("UpdateResult: Pass")));
         }
+
+        /// <summary>A verify error on the first monitor doesn't stop the second one's update.</summary>
+        [Fact]
+        public void AfterAFailedMonitorTheNextIsUpdated()
+        {
+            byte[] data = Pattern(4096, 1);
+            byte[] pkg = Build("M3B034", "AW5520QF", new[] { Scaler(0xE2, "MST9U31N", "AW5520QF", "M3B034", new byte[] { 1 }, 0, Mchs(At(0x1000, data)), 0, 1) });
+            string two = File.ReadAllText(Path.Combine(TestHelpers.Monitors, "AW5520QF-x2.txt")).Replace("service_tag = 5RN2W88", "service_tag = 5RN2W88\nscaler_stuck = 0x1000");
+            UpdaterRun run = new UpdaterRun(pkg, two, "-s");
+            Assert.Equal(0, run.Code);
+            Assert.Contains("Message: 9 Verify error", run.Report);
+            Assert.Equal(data, run.Flash("AW5520QF-B_scaler0", 0x1000, data.Length));
+        }
     }
 }

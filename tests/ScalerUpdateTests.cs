@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 using static Tests.Upg;
 
@@ -60,13 +61,14 @@ namespace Tests
             Assert.Equal(data, run.Flash("P2219HC_scaler0", 0x123, data.Length));
         }
 
+        /// <summary>The complete image's second firmware goes over its first, all-0xFF chunk included.</summary>
         [Fact]
         public void MStarMicrochipSecure()
         {
-            byte[] user = Pattern(9000, 12), complete = Pattern(4096, 13);
+            byte[] user = Pattern(9000, 12), complete = Enumerable.Repeat((byte)0xFF, 4096).Concat(Pattern(100, 13)).ToArray();
             UpdaterRun run = Update(UpdaterRun.Monitor("AW5520QF", "MCHP_SEC 0x0424 0x2735", 0x08, "MST9U31N", "part = mcu 0 M841LGCAE function=1 version=V1.07", 9), "AW5520QF", "M3B308",
                 Scaler(0xE2, "MST9U31N", "AW5520QF", "M3B308", new byte[] { 1 }, 0, Mchs(At(0x1000, user)), 0, 1),
-                Scaler(0xE2, "MST9U31N", "AW5520QF", "M3B308", new byte[] { 1 }, 0, Mchs(At(0x700000, complete)), 1, 1));
+                Scaler(0xE2, "MST9U31N", "AW5520QF", "M3B308", new byte[] { 1 }, 0, Mchs(At(0x700000, Pattern(4096, 13)), At(0x700000, complete)), 1, 1));
             Assert.Equal(0, run.Code);
             Assert.Equal(user, run.Flash("AW5520QF_scaler0", 0x1000, user.Length));
             Assert.Equal(complete, run.Flash("AW5520QF_scaler0", 0x700000, complete.Length));

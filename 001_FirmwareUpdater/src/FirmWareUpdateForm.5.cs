@@ -957,8 +957,12 @@ namespace Firmware_Updater
             {
                 // Adds the minimize box style so that the shell allows minimizing the window.
                 const int WS_MINIMIZEBOX = 0x00020000;
+                // The hidden run's window is never shown, not even when it is recreated.
+                const int WS_VISIBLE = 0x10000000;
                 CreateParams cp = base.CreateParams;
                 cp.Style = cp.Style | WS_MINIMIZEBOX;
+                if (mode == Modes.TotalSilent)
+                    cp.Style = cp.Style & ~WS_VISIBLE;
                 return cp;
             }
 
@@ -1087,7 +1091,8 @@ namespace Firmware_Updater
 
 
             // done_Index must be below devs.Count - 1 for another device to remain. Otherwise the
-            // run ends by closing Fm.
+            // run ends by closing Fm. The next device's pass starts without this one's result.
+            runWorkerResult = SUCCESS;
             if (devs.Count > 0 && done_Index < devs.Count - 1)
                 this.backgroundWorker_init.RunWorkerAsync(6);
             else

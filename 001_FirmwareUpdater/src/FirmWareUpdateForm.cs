@@ -224,8 +224,8 @@ namespace Firmware_Updater
                                         // An arrival waits 5 s inside checkMonitor before talking
                                         // to the device, giving it time to come up. A removal is
                                         // checked at once.
-                                        backgroundWorker_init.RunWorkerAsync(CHECK_MONITOR | CHECK_DELAY);
                                         done_Index = -1;
+                                        backgroundWorker_init.RunWorkerAsync(CHECK_MONITOR | CHECK_DELAY);
                                     }
                                     break;
                                 case DBT_DEVICEREMOVECOMPLETE:
@@ -246,8 +246,8 @@ namespace Firmware_Updater
                                         Logger.LogLine("Remove run");
                                         setBtnBrowseDisabled();
                                         setBtnupdateDisabled();
-                                        backgroundWorker_init.RunWorkerAsync(CHECK_MONITOR);
                                         done_Index = -1;
+                                        backgroundWorker_init.RunWorkerAsync(CHECK_MONITOR);
                                     }
                                     break;
                             }

@@ -23,18 +23,29 @@ namespace Firmware_Updater
             updateForm = new FirmWareUpdateForm(this);
         }
 
+        /// <summary>
+        /// The hidden run shows neither window: the frame only gets its window, and the update
+        /// form is loaded without being shown (under Mono a form cannot hide itself in Load, and
+        /// the window it recreates there runs Load a second time).
+        /// </summary>
+        protected override void SetVisibleCore(bool value)
+        {
+            if (value && FirmWareUpdateForm.mode == Modes.TotalSilent && !IsHandleCreated)
+            {
+                CreateHandle();
+                updateForm.LoadHidden();
+                return;
+            }
+            base.SetVisibleCore(value);
+        }
+
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
             updateForm.StartPosition = FormStartPosition.Manual;
             updateForm.Location = new Point(Location.X + 2, Location.Y + 2);
             updateForm.Owner = this;
-            // The hidden run never shows the update form: under Mono a form cannot hide itself in
-            // Load, and the window it recreates there runs Load a second time.
-            if (FirmWareUpdateForm.mode == Modes.TotalSilent)
-                updateForm.LoadHidden();
-            else
-                updateForm.Show();
+            updateForm.Show();
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)

@@ -200,8 +200,8 @@ namespace Firmware_Updater
         }
 
         /// <summary>
-        /// Sends every chunk of every firmware in the container (all-0xFF chunks are left to the
-        /// erased flash), then has the library read each firmware back and check it.
+        /// Sends every chunk of every firmware in the container, then has the library read each
+        /// firmware back and check it.
         /// </summary>
         private bool MchpWrite(ref BackgroundWorker worker, byte[] container, int progress_start, int progress_end)
         {
@@ -214,8 +214,6 @@ namespace Firmware_Updater
                 for (uint c = 0; c < chunks; c++)
                 {
                     Report(ref worker, progress_start, progress_end, c + 1, chunks);
-                    if (MchpIspApi.QCheckIsThisChunkAllFF_API(fw, c) != 0)
-                        continue;
                     if (MchpIspApi.QSendScalarWriteSPIDataCommand_API(fw, c) != 0)
                     {
                         Logger.LogLine("Microchip secure write fail, chunk " + c + " at 0x" + MchpIspApi.QGetSPIAddrOfThisChunk_API(fw, c).ToString("X6"));
