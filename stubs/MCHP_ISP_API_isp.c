@@ -15,11 +15,6 @@
 #define CHUNK 4096
 #define MAX_FW 16
 
-unsigned scaler_crc32(unsigned crc, const unsigned char *p, long n);
-int scaler_erase(sim_monitor *m, sim_part *p, long addr, long len);
-int scaler_program(sim_monitor *m, sim_part *p, long addr, const unsigned char *d, long len);
-int scaler_in_flash(sim_part *p, long addr, long len);
-
 static struct { unsigned addr, len; unsigned char *data; } fws[MAX_FW];
 static unsigned nfw;
 static unsigned char *image;
@@ -83,16 +78,6 @@ static unsigned chunk_len(unsigned fw, unsigned c)
     if (c >= QGetFirmwareTotalChunks(fw))
         return 0;
     return fws[fw].len - c * CHUNK < CHUNK ? fws[fw].len - c * CHUNK : CHUNK;
-}
-
-unsigned QGetOriginalChunkData_API(unsigned fw, unsigned c, unsigned char *buf)
-{
-    unsigned n = chunk_len(fw, c);
-    if (!n || !buf)
-        return 1;
-    memset(buf, 0xFF, CHUNK);
-    memcpy(buf, fws[fw].data + c * CHUNK, n);
-    return 0;
 }
 
 unsigned QGetSPIAddrOfThisChunk_API(unsigned fw, unsigned c)

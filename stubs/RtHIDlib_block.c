@@ -17,11 +17,6 @@
 #define BLOCK 65536
 #define SLICE 4096
 
-unsigned scaler_crc32(unsigned crc, const unsigned char *p, long n);
-int scaler_erase(sim_monitor *m, sim_part *p, long addr, long len);
-int scaler_program(sim_monitor *m, sim_part *p, long addr, const unsigned char *d, long len);
-int scaler_in_flash(sim_part *p, long addr, long len);
-
 static unsigned char stage[BLOCK];
 static int high_clock, status, pending;
 

@@ -14,8 +14,6 @@
 #include <string.h>
 #include "fwsim.h"
 
-void usb_flashed_version(sim_part *p, int hex);
-
 #define CODEC_VID 0x0572    /* codec part without vid= */
 #define CODEC_PID 0x1410
 

@@ -15,8 +15,6 @@
 #include <string.h>
 #include "fwsim.h"
 
-void usb_flashed_version(sim_part *p, int hex);
-
 #define FLASH_TYPE 1
 #define SECTOR 0x1000
 #define MAX_CAMS (SIM_MAX_MONITORS * SIM_MAX_PARTS)

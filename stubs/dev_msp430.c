@@ -17,8 +17,6 @@
 #define PASSWORD (0xFFE0 - FRAM)
 #define CORE_MAX 260
 
-void usb_flashed_version(sim_part *p, int hex);
-
 typedef struct {
     int unlocked;
     unsigned char q[CORE_MAX + 7];

@@ -5,7 +5,7 @@
  * and shifts the bytes out; 11 then a read shifts bytes in; 12 deselects the flash, which runs
  * the command; 24 closes the port and saves the flash.
  * Flash (JEDEC): 9F ID (C8 40 log2 size), 05 status (WIP bit 0, WEL bit 1, BP bits 2-4, set at
- * power-up), 06/04 write enable/disable, 01 write status, 20/D8/C7 erase 4K/64K/chip, 02 page
+ * power-up), 06/04 write enable/disable, 01 write status, D8/C7 erase 64K/chip, 02 page
  * program (wraps in its 256-byte page, clears bits only), 03 read. Like a real flash, a write
  * without WEL or under BP is ignored; unlike one, an address beyond the flash is NACKed.
  */
@@ -14,10 +14,6 @@
 #include "fwsim.h"
 
 #define MIB (1 << 20)
-
-int scaler_erase(sim_monitor *m, sim_part *p, long addr, long len);
-int scaler_program(sim_monitor *m, sim_part *p, long addr, const unsigned char *d, long len);
-int scaler_in_flash(sim_part *p, long addr, long len);
 
 typedef struct {
     int open, selected, txlen, rdpos, busy;
@@ -49,18 +45,16 @@ static int run(sim_monitor *m, sim_part *p, mstar_state *s)
         if (wel && s->txlen >= 2)
             s->sr = (s->sr & 3) | (s->tx[1] & 0x1C);
         break;
-    case 0xC7: case 0x60:
+    case 0xC7:
         if (wel && !prot)
             r = scaler_erase(m, p, 0, p->flash_size);
         break;
-    case 0x20: case 0xD8: {
-        long unit = s->tx[0] == 0x20 ? 4096 : 65536;
+    case 0xD8:
         if (s->txlen != 4 || !scaler_in_flash(p, a, 1))
             return 1;
         if (wel && !prot)
-            r = scaler_erase(m, p, a - a % unit, unit);
+            r = scaler_erase(m, p, a - a % 65536, 65536);
         break;
-    }
     case 0x02:
         if (s->txlen < 5 || !scaler_in_flash(p, a, 1))
             return 1;

@@ -16,8 +16,6 @@
 
 #define PAGE 2048
 
-void usb_flashed_version(sim_part *p, int hex);
-
 typedef struct {
     int connected, has_answer;
     unsigned packno, start, total, next, left;

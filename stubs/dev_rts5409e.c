@@ -15,8 +15,6 @@
 #include <string.h>
 #include "fwsim.h"
 
-void usb_flashed_version(sim_part *p, int hex);
-
 typedef struct {
     unsigned char reg, status, busy, reply[3];
     int cleared, wp;

@@ -11,8 +11,6 @@
 #include <string.h>
 #include "fwsim.h"
 
-void usb_flashed_version(sim_part *p, int hex);
-
 #define BASE 0x08000000u
 #define ACK 0x79
 #define NACK 0x1F

@@ -27,8 +27,6 @@ typedef struct {
     unsigned roff, rlen;
 } tbt;
 
-unsigned scaler_crc32(unsigned crc, const unsigned char *p, long n);   /* dev_rtkscaler.c */
-
 static unsigned le32(const unsigned char *b) { return b[0] | b[1] << 8 | b[2] << 16 | (unsigned)b[3] << 24; }
 
 static int refuse(tbt *s, int code) { s->status = 0x80 | code; return 0; }

@@ -28,8 +28,6 @@ typedef struct {
     unsigned vaddr, vlen;    /* image FLvy accepted, vlen 0 when none */
 } tipd;
 
-unsigned scaler_crc32(unsigned crc, const unsigned char *p, long n);   /* dev_rtkscaler.c */
-
 static unsigned le32(const unsigned char *b) { return b[0] | b[1] << 8 | b[2] << 16 | (unsigned)b[3] << 24; }
 
 static tipd *state(sim_part *p)

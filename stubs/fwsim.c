@@ -254,26 +254,6 @@ sim_part *sim_part_get(sim_monitor *m, const char *category, int index)
     return NULL;
 }
 
-sim_part *sim_part_chip(sim_monitor *m, const char *chip)
-{
-    for (int i = 0; m && i < m->nparts; i++)
-        if (!strcmp(m->parts[i].chip, chip))
-            return &m->parts[i];
-    return NULL;
-}
-
-sim_part *sim_find_usb(unsigned vid, unsigned pid, sim_monitor **owner)
-{
-    for (int i = 0; i < sim_monitor_count(); i++)
-        for (int j = 0; j < mons[i].nparts; j++)
-            if (mons[i].parts[j].vid == vid && mons[i].parts[j].pid == pid && vid) {
-                if (owner)
-                    *owner = &mons[i];
-                return &mons[i].parts[j];
-            }
-    return NULL;
-}
-
 const char *sim_get(sim_monitor *m, const char *key)
 {
     for (int i = 0; m && i < m->nextra; i++)
@@ -385,8 +365,6 @@ static void part_set(sim_monitor *m, int cat, int index, int item, const unsigne
     if (ok) {
         memcpy(p->items[item], val, n);
         p->item_len[item] = n;
-        if (cat == 3 && index == 0 && item == 2)
-            m->isp_mode = n > 0 && val[0] != 0;
     }
     table_reply(m, 0x03, 0xFE, (unsigned char)index, (unsigned char)cat, NULL, 0, ok);
 }
@@ -536,4 +514,3 @@ int sim_handle_close(void *h)
 }
 
 sim_rtk_state *sim_rtk(void) { return &rtk; }
-sim_monitor *sim_rtk_current(void) { return rtk.m; }

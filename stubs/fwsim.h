@@ -40,8 +40,8 @@
  * code), status (1 answered, 0 not), n payload bytes, checksum (0x50 XOR all before).
  * Part get answers: the device's ddc_get, else the value last set on the item, else item 0 the
  * chip, 1 the version (slave scalers: one byte per digit), 3 the function, 6 the serial (scaler 0:
- * service_tag). Item 8 (prepare for ISP) once set answers {value, 1}. Setting item 2 of scaler 0
- * sets isp_mode. A set the device's ddc_set refuses is not stored (status 0).
+ * service_tag). Item 8 (prepare for ISP) once set answers {value, 1}.
+ * A set the device's ddc_set refuses is not stored (status 0).
  * 0x3E (burn-in/factory) ACKs writes.
  */
 #ifndef FWSIM_H
@@ -96,7 +96,6 @@ struct sim_monitor {
     char scaler[32];
     char pd_chip[32];
     char service_tag[16];
-    int isp_mode;                 /* scaler ISP mode entered */
     sim_part parts[SIM_MAX_PARTS];
     int nparts;
     char extra_key[SIM_MAX_EXTRA][32];
@@ -118,11 +117,8 @@ sim_monitor *sim_monitor_at(int i);
    any) */
 sim_monitor *sim_find_bridge(const char *type, unsigned vid, unsigned pid, int index);
 int sim_count_bridge(const char *type, unsigned vid, unsigned pid);
-/* the part of a category and index, or with this chip name (NULL when absent) */
+/* the part of a category and index (NULL when absent) */
 sim_part *sim_part_get(sim_monitor *m, const char *category, int index);
-sim_part *sim_part_chip(sim_monitor *m, const char *chip);
-/* a part found by its USB VID/PID, over all monitors */
-sim_part *sim_find_usb(unsigned vid, unsigned pid, sim_monitor **owner);
 const char *sim_get(sim_monitor *m, const char *key);   /* extra key, NULL when absent */
 
 int sim_i2c_write(sim_monitor *m, unsigned char addr7, const unsigned char *buf, int len);
@@ -131,6 +127,14 @@ int sim_i2c_read(sim_monitor *m, unsigned char addr7, unsigned char *buf, int le
 /* write a part's flash to FWSIM_OUT/<name>_<category><index>.bin */
 void sim_save(sim_monitor *m, sim_part *p);
 void sim_log(const char *fmt, ...);   /* to stderr when FWSIM_TRACE is set */
+
+/* scaler flash helpers (dev_rtkscaler.c): CRC-32 (zlib), erase, program, range check */
+unsigned scaler_crc32(unsigned crc, const unsigned char *p, long n);
+int scaler_erase(sim_monitor *m, sim_part *p, long addr, long len);
+int scaler_program(sim_monitor *m, sim_part *p, long addr, const unsigned char *d, long len);
+int scaler_in_flash(sim_part *p, long addr, long len);
+/* a reflashed part reports the version in its flash at 0x200 (dev_usbparts.c) */
+void usb_flashed_version(sim_part *p, int hex);
 
 /* One recursive lock serialises the core; bridges hold it around their own state. */
 void sim_lock(void);
@@ -151,6 +155,5 @@ typedef struct sim_rtk_state {
     int key_ok;                   /* last HID_handshakeauth2 used the accepted key length */
 } sim_rtk_state;
 sim_rtk_state *sim_rtk(void);
-sim_monitor *sim_rtk_current(void);     /* sim_rtk()->m */
 
 #endif

@@ -34,7 +34,13 @@ namespace Tests
         /// <summary>Runs a managed exe with mono, as the README's start command does.</summary>
         public static int Run(string exe, string args, string workDir, IDictionary<string, string> env = null, int timeoutMs = 240000)
         {
-            ProcessStartInfo si = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
+            return Exec("mono", "\"" + exe + "\" " + args, workDir, env, timeoutMs);
+        }
+
+        /// <summary>Runs a program with the stand-ins' environment; its standard output goes to output.</summary>
+        public static int Exec(string program, string args, string workDir, IDictionary<string, string> env, int timeoutMs, StringBuilder output = null)
+        {
+            ProcessStartInfo si = new ProcessStartInfo(program, args);
             si.WorkingDirectory = workDir;
             si.UseShellExecute = false;
             si.RedirectStandardOutput = true;
@@ -46,14 +52,14 @@ namespace Tests
                 foreach (var kv in env) si.EnvironmentVariables[kv.Key] = kv.Value;
             using (Process p = Process.Start(si))
             {
-                p.OutputDataReceived += (s, e) => { };
+                p.OutputDataReceived += (s, e) => { if (output != null && e.Data != null) lock (output) output.AppendLine(e.Data); };
                 p.ErrorDataReceived += (s, e) => { };
                 p.BeginOutputReadLine();
                 p.BeginErrorReadLine();
                 if (!p.WaitForExit(timeoutMs))
                 {
                     p.Kill();
-                    throw new TimeoutException(exe + " " + args);
+                    throw new TimeoutException(program + " " + args);
                 }
                 return p.ExitCode;
             }

@@ -15,7 +15,7 @@ namespace Firmware_Updater
         /// </summary>
         private bool HostValid(string model, string version)
         {
-            if (Monitor == null || Monitor.model != model || Monitor.master_scaler_version != version)
+            if (Monitor.model != model || Monitor.master_scaler_version != version)
                 return true;
             OperatingSystem os = Environment.OSVersion;
             if (os.Platform == PlatformID.Win32NT && os.Version >= COMPLIANT_HOST_VERSION)

@@ -77,9 +77,7 @@ namespace Firmware_Updater
                     Directory.CreateDirectory(Folder);
                     File.AppendAllText(LogPath, text);
                 }
-                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-                {
-                }
+                catch { }
             }
         }
 
@@ -90,13 +88,13 @@ namespace Firmware_Updater
 
         public static void LogArray(string title, byte[] data)
         {
-            LogArray(title, data, 0, data == null ? 0 : data.Length);
+            LogArray(title, data, 0, data.Length);
         }
 
         public static void LogArray(string title, byte[] data, int offset, int length)
         {
             StringBuilder sb = new StringBuilder(title).Append(':');
-            for (int i = offset; data != null && i < offset + length && i < data.Length; i++)
+            for (int i = offset; i < offset + length; i++)
                 sb.Append(' ').Append(data[i].ToString("X2"));
             LogLine(sb.ToString());
         }
@@ -207,9 +205,7 @@ namespace Firmware_Updater
                         File.WriteAllText(path, sb.ToString());
                     reportStarted = true;
                 }
-                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-                {
-                }
+                catch { }
             }
         }
 
@@ -225,9 +221,7 @@ namespace Firmware_Updater
                     if (File.Exists(LogPath))
                         File.Move(LogPath, Path.Combine(Folder, "Log_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt"));
                 }
-                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-                {
-                }
+                catch { }
             }
         }
 
@@ -239,9 +233,7 @@ namespace Firmware_Updater
                 {
                     File.Delete(LogPath);
                 }
-                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-                {
-                }
+                catch { }
             }
         }
     }

@@ -14,10 +14,21 @@ namespace Firmware_Updater
     {
         public const byte ISP_ADDR = 0x49;
         public static readonly byte[] SERDB = { 0x53, 0x45, 0x52, 0x44, 0x42 };
-        public const byte SPI_START = 0x10, SPI_READ = 0x11, SPI_END = 0x12, ISP_EXIT = 0x24;
-        public const byte FL_WRSR = 0x01, FL_PP = 0x02, FL_READ = 0x03, FL_WRDI = 0x04, FL_RDSR = 0x05, FL_WREN = 0x06,
-            FL_SE4K = 0x20, FL_BE64K = 0xD8, FL_CE = 0xC7, FL_RDID = 0x9F;
-        public const byte SR_WIP = 0x01, SR_BP = 0x1C;
+        public const byte SPI_START = 0x10;
+        public const byte SPI_READ = 0x11;
+        public const byte SPI_END = 0x12;
+        public const byte ISP_EXIT = 0x24;
+        public const byte FL_WRSR = 0x01;
+        public const byte FL_PP = 0x02;
+        public const byte FL_READ = 0x03;
+        public const byte FL_WRDI = 0x04;
+        public const byte FL_RDSR = 0x05;
+        public const byte FL_WREN = 0x06;
+        public const byte FL_BE64K = 0xD8;
+        public const byte FL_CE = 0xC7;
+        public const byte FL_RDID = 0x9F;
+        public const byte SR_WIP = 0x01;
+        public const byte SR_BP = 0x1C;
         public const int PAGE = 256;
 
         protected byte slave = ISP_ADDR;

@@ -97,7 +97,7 @@ namespace Firmware_Updater
             }
         }
 
-        private static byte[] withSub(byte ucSub, byte[] buf, int length)
+        internal static byte[] withSub(byte ucSub, byte[] buf, int length)
         {
             byte[] pkt = new byte[length + 1];
             pkt[0] = ucSub;

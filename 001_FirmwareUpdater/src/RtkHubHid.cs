@@ -17,13 +17,11 @@ namespace Firmware_Updater
         private const int WRITE_RETRY = 3;
         private ushort vid;
         private ushort pid;
-        private string serviceTag;
 
         public RtkHubHid(ushort vid, ushort pid, string serviceTag)
         {
             this.vid = vid;
             this.pid = pid;
-            this.serviceTag = serviceTag;
         }
 
         /// <summary>
@@ -89,8 +87,7 @@ namespace Firmware_Updater
         }
 
         /// <summary>
-        /// Opens the first HID device with this VID/PID, retrying while it enumerates. The service
-        /// tag can only be logged: HID_getservicetag never reaches the library and always fails.
+        /// Opens the first HID device with this VID/PID, retrying while it enumerates.
         /// </summary>
         internal bool Open()
         {
@@ -99,12 +96,7 @@ namespace Firmware_Updater
                 if (i > 0)
                     Thread.Sleep(1000);
                 if (RtkIspApi.Open_HID(vid, pid) == 0)
-                {
-                    byte[] tag = new byte[16];
-                    if (serviceTag != null && (RtkIspApi.HID_getservicetag(tag) != 0 || Encoding.ASCII.GetString(tag).TrimEnd('\0') != serviceTag))
-                        Logger.LogLine("RtkHid service tag not confirmed:" + serviceTag);
                     return true;
-                }
             }
             Logger.LogLine("RtkHid open fail VID:0x" + vid.ToString("X4") + " PID:0x" + pid.ToString("X4"));
             return false;

@@ -21,7 +21,12 @@ namespace Firmware_Updater
         public const int RTK_SIG = 64;
         public const int RTK_PIECE = 4096;
         // HID_i2cblockstatus byte 0
-        public const byte BLK_DONE = 0, BLK_BUSY = 1, BLK_BAD_SIGNATURE = 2, BLK_OUT_OF_FLASH = 3, BLK_NO_SCALER = 4, BLK_READBACK = 5;
+        public const byte BLK_DONE = 0;
+        public const byte BLK_BUSY = 1;
+        public const byte BLK_BAD_SIGNATURE = 2;
+        public const byte BLK_OUT_OF_FLASH = 3;
+        public const byte BLK_NO_SCALER = 4;
+        public const byte BLK_READBACK = 5;
 
         public HidDevice dev;
         protected Flow flow = Flow.Plain;

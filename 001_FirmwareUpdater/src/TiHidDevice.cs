@@ -102,14 +102,6 @@ namespace Firmware_Updater
             return Tusb8044I2CApi.GetDeviceReleaseNum();
         }
 
-        private static byte[] withSub(byte ucSub, byte[] buf, int length)
-        {
-            byte[] pkt = new byte[length + 1];
-            pkt[0] = ucSub;
-            if (length > 0) Array.Copy(buf, 0, pkt, 1, length);
-            return pkt;
-        }
-
         private static void logFail(string what, int result, byte slave, byte[] buf)
         {
             Logger.LogLine("TI " + what + " Fail:" + result);
@@ -123,7 +115,7 @@ namespace Firmware_Updater
                 Logger.LogLine("TI WriteI2C Length error");
                 return 1;
             }
-            byte[] pkt = withSub(ucSub, pucBuf, usLength);
+            byte[] pkt = MchpHidDevice.withSub(ucSub, pucBuf, usLength);
             int result = Tusb8044I2CApi.WriteI2C((byte)(myUcSlave << 1), pkt, (ushort)pkt.Length);
             if (result != 0) logFail("WriteI2C", result, myUcSlave, pkt);
             return result;
@@ -166,7 +158,7 @@ namespace Firmware_Updater
         {
             if (usLength > max_write_usb_buffer_size - 1)
                 return 1;
-            byte[] pkt = withSub(ucSub, pucBuf, usLength);
+            byte[] pkt = MchpHidDevice.withSub(ucSub, pucBuf, usLength);
             int result = Tusb8044I2CApi.WriteI2CBufNoStop((byte)(myUcSlave << 1), pkt, (ushort)pkt.Length);
             if (result != 0) logFail("WriteI2CNoStop", result, myUcSlave, pkt);
             return result;
