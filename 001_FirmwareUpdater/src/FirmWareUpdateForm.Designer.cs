@@ -39,9 +39,10 @@ namespace Firmware_Updater
                 RichTextBox box = e.Control as RichTextBox;
                 if (box == null)
                     return;
-                // a message spans the text column, so it wraps at the column's width; a link it
-                // holds is placed over its text again now that the box is laid out
+                // a message spans the text column, so it wraps at the column's width
                 box.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+                // Mono: before the box is laid out GetPositionFromCharIndex gives its start, which
+                // put a link over the message's first word; it is placed over its own text now
                 foreach (Control link in box.Controls)
                     link.Location = box.GetPositionFromCharIndex(box.Text.IndexOf(link.Text));
             };
