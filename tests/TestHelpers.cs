@@ -37,8 +37,8 @@ namespace Tests
             return Exec("mono", "\"" + exe + "\" " + args, workDir, env, timeoutMs);
         }
 
-        /// <summary>Runs a program with the stand-ins' environment; its standard output goes to output.</summary>
-        public static int Exec(string program, string args, string workDir, IDictionary<string, string> env, int timeoutMs, StringBuilder output = null)
+        /// <summary>Runs a program with the stand-ins' environment.</summary>
+        public static int Exec(string program, string args, string workDir, IDictionary<string, string> env, int timeoutMs)
         {
             ProcessStartInfo si = new ProcessStartInfo(program, args);
             si.WorkingDirectory = workDir;
@@ -52,7 +52,7 @@ namespace Tests
                 foreach (var kv in env) si.EnvironmentVariables[kv.Key] = kv.Value;
             using (Process p = Process.Start(si))
             {
-                p.OutputDataReceived += (s, e) => { if (output != null && e.Data != null) lock (output) output.AppendLine(e.Data); };
+                p.OutputDataReceived += (s, e) => { };
                 p.ErrorDataReceived += (s, e) => { };
                 p.BeginOutputReadLine();
                 p.BeginErrorReadLine();

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using Xunit;
 using static Tests.Upg;
 
@@ -27,12 +26,13 @@ namespace Tests
         [Fact]
         public void HelpOpensThePageOfTheUsersLanguage()
         {
-            string script = "mono \"" + TestHelpers.Updater + "\" -p /nonexistent -f \"" + TestHelpers.TempDir() + "\" & " +
-                "xdotool search --sync --onlyvisible --name '^[?]$' mousemove --window %1 3 3 click 1; sleep 3; kill $!";
-            StringBuilder output = new StringBuilder();
+            string dir = TestHelpers.TempDir(), output = Path.Combine(dir, "out.txt");
+            string script = "mono \"" + TestHelpers.Updater + "\" -p /nonexistent -f \"" + dir + "\" > \"" + output + "\" & " +
+                "id=$(xdotool search --sync --onlyvisible --name '^[?]$'); " +
+                "for i in $(seq 30); do xdotool mousemove --window $id 3 3 click 1; sleep 2; grep -q iexplore \"" + output + "\" && break; done; kill $!";
             TestHelpers.Exec("xvfb-run", "-a sh -c \"" + script.Replace("\"", "\\\"") + "\"", TestHelpers.UpdaterDir,
-                new Dictionary<string, string> { { "LANG", "de_DE.UTF-8" } }, 120000, output);
-            Assert.Contains("iexplore: opening help page " + Path.Combine(TestHelpers.UpdaterDir, "help", "help_German.html"), output.ToString());
+                new Dictionary<string, string> { { "LANG", "de_DE.UTF-8" } }, 120000);
+            Assert.Contains("iexplore: opening help page " + Path.Combine(TestHelpers.UpdaterDir, "help", "help_German.html"), File.ReadAllText(output));
         }
     }
 }

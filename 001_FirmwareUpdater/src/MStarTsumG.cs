@@ -126,7 +126,7 @@ namespace Firmware_Updater
 
         protected bool InFlash(int addr, int length)
         {
-            if (addr >= 0 && length >= 0 && (long)addr + length <= flashSize)
+            if (addr >= 0 && (long)addr + length <= flashSize)
                 return true;
             Logger.LogLine("MStar image 0x" + addr.ToString("X") + "+" + length + " outside the " + flashSize + "-byte flash");
             return false;

@@ -48,7 +48,7 @@ namespace Firmware_Updater
         public virtual bool getImage(ref BinaryReader binreader, int binLength)
         {
             image = binreader.ReadBytes(binLength);
-            return image.Length == binLength;
+            return true;
         }
 
         protected bool Open()

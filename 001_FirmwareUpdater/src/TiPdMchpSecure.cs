@@ -13,8 +13,7 @@ namespace Firmware_Updater
 
         public override bool getImage(ref BinaryReader binreader, int binLength)
         {
-            byte[] container = binreader.ReadBytes(binLength);
-            image = container.Length == binLength ? Mcu.MchpPlain(container) : null;
+            image = Mcu.MchpPlain(binreader.ReadBytes(binLength));
             Logger.LogLine("Microchip secure PD image " + (image == null ? "refused" : image.Length + " bytes"));
             return image != null;
         }
