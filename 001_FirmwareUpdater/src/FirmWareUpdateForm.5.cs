@@ -957,7 +957,8 @@ namespace Firmware_Updater
             {
                 // Adds the minimize box style so that the shell allows minimizing the window.
                 const int WS_MINIMIZEBOX = 0x00020000;
-                // The hidden run's window is never shown, not even when it is recreated.
+                // The hidden run's window is never mapped, not even when ShowInTaskbar recreates
+                // it: Mono gives a recreated form WS_VISIBLE.
                 const int WS_VISIBLE = 0x10000000;
                 CreateParams cp = base.CreateParams;
                 cp.Style = cp.Style | WS_MINIMIZEBOX;
