@@ -82,6 +82,17 @@ namespace Firmware_Updater
             return openDevice(0);
         }
 
+        /// <summary>
+        /// The sub-address followed by the first length bytes of buf, as the bridges send a write.
+        /// </summary>
+        protected static byte[] withSub(byte ucSub, byte[] buf, int length)
+        {
+            byte[] pkt = new byte[length + 1];
+            pkt[0] = ucSub;
+            if (length > 0) Array.Copy(buf, 0, pkt, 1, length);
+            return pkt;
+        }
+
         public virtual bool closeDevice()
         {
             return false;

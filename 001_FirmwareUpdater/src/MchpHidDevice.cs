@@ -97,14 +97,6 @@ namespace Firmware_Updater
             }
         }
 
-        internal static byte[] withSub(byte ucSub, byte[] buf, int length)
-        {
-            byte[] pkt = new byte[length + 1];
-            pkt[0] = ucSub;
-            if (length > 0) Array.Copy(buf, 0, pkt, 1, length);
-            return pkt;
-        }
-
         public override int WriteI2C(byte myUcSlave, byte ucSub, byte[] pucBuf, int usLength)
         {
             if (usLength > max_write_usb_buffer_size - 1)

@@ -45,7 +45,7 @@ namespace Firmware_Updater
                         char kind = (char)r.ReadByte();
                         int value = r.ReadInt32();
                         if (kind == 'P')
-                            worker.ReportProgress(progress_start + (progress_end - progress_start) * Math.Min(value, 100) / 100, FirmWareUpdateForm.stringRM.GetString("UPDATING"));
+                            worker.ReportProgress(progress_start + (progress_end - progress_start) * value / 100, FirmWareUpdateForm.stringRM.GetString("UPDATING"));
                         else if (kind == 'R' && value == 0)
                             break;
                         else

@@ -115,7 +115,7 @@ namespace Firmware_Updater
                 Logger.LogLine("TI WriteI2C Length error");
                 return 1;
             }
-            byte[] pkt = MchpHidDevice.withSub(ucSub, pucBuf, usLength);
+            byte[] pkt = withSub(ucSub, pucBuf, usLength);
             int result = Tusb8044I2CApi.WriteI2C((byte)(myUcSlave << 1), pkt, (ushort)pkt.Length);
             if (result != 0) logFail("WriteI2C", result, myUcSlave, pkt);
             return result;
@@ -158,7 +158,7 @@ namespace Firmware_Updater
         {
             if (usLength > max_write_usb_buffer_size - 1)
                 return 1;
-            byte[] pkt = MchpHidDevice.withSub(ucSub, pucBuf, usLength);
+            byte[] pkt = withSub(ucSub, pucBuf, usLength);
             int result = Tusb8044I2CApi.WriteI2CBufNoStop((byte)(myUcSlave << 1), pkt, (ushort)pkt.Length);
             if (result != 0) logFail("WriteI2CNoStop", result, myUcSlave, pkt);
             return result;
