@@ -74,6 +74,7 @@ namespace Tests
         [InlineData("M2B307", "M2B307", FirmWareUpdateForm.WARN_VERSIONEQUAL)]
         [InlineData("M2B306", "M2B307", FirmWareUpdateForm.WARN_VERSIONOLD)]
         [InlineData("TM2B307", "M2B307", FirmWareUpdateForm.WARN_VERSIONEQUAL)] // "T" prefix ignored
+        [InlineData("M2B307", "M2B3100", FirmWareUpdateForm.WARN_VERSIONOLD)]  // build byte of 100 or more
         public void CompareVersion(string package, string monitor, int expected)
         {
             FirmWareUpdateForm f = Form(out UpgInfo upg);

@@ -51,6 +51,20 @@ namespace Tests
         }
 
         [Fact]
+        public void SecureHubImageThatCannotBeUnwrappedIsAnUpdateError()
+        {
+            byte[] hub = RtkSecure(Pattern(64, 15), At(0x10000, Pattern(65536, 16)));  // block past the image
+            UpgImage[] images =
+            {
+                Scaler(0xE3, "RTD2797KP-VDL-CG", "UP2720Q", "M2B205", new byte[] { 3 }, 2, Pattern(20000, 1)),
+                Part(0xC0, "RTS5409E", hub, 4 + 0x200, new byte[] { 0x01, 0x16 }, new byte[] { 2 }, 3, secure: 2)
+            };
+            UpdaterRun run = new UpdaterRun(Build("M2B205", "UP2720Q", images), Monitor("UP2720Q"));
+            Assert.Equal(6, run.Code);
+            Assert.Null(run.Flash("UP2720Q_hub0", 0, 1));
+        }
+
+        [Fact]
         public void PartsAtThePackagesVersionAreSkipped()
         {
             UpgImage[] images = UP2720Q("M2B205", "M2B105", new byte[] { 0x01, 0x15 }, new byte[] { 0x02, 0x03 }, new byte[] { 0x00, 0x43 });

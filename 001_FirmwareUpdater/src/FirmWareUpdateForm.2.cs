@@ -423,8 +423,8 @@ namespace Firmware_Updater {
                                 ZZZ = flash_type.ToString().PadLeft(2, '0');
                                 Monitor.upg_version = X + scalertype + "B" + YY + ZZZ;
                                 // Bit 7 of data[8] puts a leading "T" before the string.
-                                // compareVersion reads from the end of the string, so this prefix
-                                // does not shift its fields.
+                                // compareVersion finds its fields from the "B", so this prefix
+                                // does not shift them.
                                 if ((version & 0x80) != 0)
                                     Monitor.upg_version = Monitor.upg_version.Insert(0, "T");
                                 Monitor.master_scaler_version = Monitor.upg_version;
@@ -941,24 +941,28 @@ namespace Firmware_Updater {
 
         public int compareVersion(string new_version, string old_version) {
 
-            // Stage is the character six from the end of the version string, where "M" ranks as 4
-            // and a digit ranks as itself. For example, in "M2B1023" it is the "M", so the stage
-            // is 4. A digit sorts below "M", and a major stage change decides the result before
-            // the build number is looked at. A string shorter than six characters, or one with a
-            // non-digit other than "M" in that spot, throws.
-            int stage_new = (new_version.Substring(new_version.Length - 6, 1).Equals("M") ? 4 : Int32.Parse(new_version.Substring(new_version.Length - 6, 1)));
-            int stage_old = (old_version.Substring(old_version.Length - 6, 1).Equals("M") ? 4 : Int32.Parse(old_version.Substring(old_version.Length - 6, 1)));
+            // The fields are found from the first "B", since the build number after it has two or
+            // three digits. Stage is the character two before it, where "M" ranks as 4 and a digit
+            // ranks as itself. For example, in "M2B307", "TM2B307" and "M2B3100" it is the "M",
+            // so the stage is 4. A digit sorts below "M", and a major stage change decides the
+            // result before the build number is looked at. A string without a "B" after its first
+            // two characters, or with a non-digit other than "M" in that spot, throws.
+            int b_new = new_version.IndexOf('B');
+            int b_old = old_version.IndexOf('B');
+            int stage_new = (new_version.Substring(b_new - 2, 1).Equals("M") ? 4 : Int32.Parse(new_version.Substring(b_new - 2, 1)));
+            int stage_old = (old_version.Substring(b_old - 2, 1).Equals("M") ? 4 : Int32.Parse(old_version.Substring(b_old - 2, 1)));
             int diff_value = stage_new - stage_old;
             if (diff_value > 0)
                 return SUCCESS;
             else if (diff_value < 0)
                 return WARN_VERSIONOLD;
 
-            // Only runs when both stages are equal. It compares the last three characters as a
-            // decimal build number. For example, "M2B1023" gives 023 = 23, against "M2B1019"
-            // giving 19, so the difference is +4 and the result is SUCCESS. Equal numbers give
-            // WARN_VERSIONEQUAL.
-            diff_value = Int32.Parse(new_version.Substring(new_version.Length - 3, 3)) - Int32.Parse(old_version.Substring(old_version.Length - 3, 3));
+            // Only runs when both stages are equal. It compares the digit after the "B", then the
+            // decimal build number after that. For example, "M2B307" against "M2B3100" gives
+            // 7 - 100, so the result is WARN_VERSIONOLD. Equal numbers give WARN_VERSIONEQUAL.
+            diff_value = Int32.Parse(new_version.Substring(b_new + 1, 1)) - Int32.Parse(old_version.Substring(b_old + 1, 1));
+            if (diff_value == 0)
+                diff_value = Int32.Parse(new_version.Substring(b_new + 2)) - Int32.Parse(old_version.Substring(b_old + 2));
             if (diff_value > 0)
                 return SUCCESS;
             else if (diff_value == 0)

@@ -320,8 +320,9 @@ namespace Firmware_Updater
                 int totallength_consider_paddedsize = (int)FileLen-1;
                 Logger.IspInfo.SetUPGFileLocation( upgFilePath, totallength_consider_paddedsize );
             }
-            catch
+            catch (Exception e)
             {
+                Logger.LogLine("verifyUPGFile: " + e.Message);
                 return ERR_CHECKSUM;
             }
             finally
@@ -612,6 +613,7 @@ namespace Firmware_Updater
             ControlPaint.DrawBorder(paint.Graphics, paint.ClipRectangle, bolder, 1,
                 ButtonBorderStyle.Solid, bolder, 1, ButtonBorderStyle.Solid, bolder,
                 1, ButtonBorderStyle.Solid, bolder, 1, ButtonBorderStyle.Solid);
+            paint.Graphics.Dispose();
         }
         public void setBtnBrowseDisabled()
         {

@@ -145,6 +145,7 @@ namespace Firmware_Updater
             // of the panel erases it.
             PaintEventArgs pea = new PaintEventArgs(panel_update.CreateGraphics(), panel_update.ClientRectangle);
             ControlPaint.DrawBorder(pea.Graphics, pea.ClipRectangle, bolder, 1, ButtonBorderStyle.Solid, bolder, 1, ButtonBorderStyle.Solid, bolder, 1, ButtonBorderStyle.Solid, bolder, 1, ButtonBorderStyle.Solid);
+            pea.Graphics.Dispose();
         }
         private void label_update_MouseHover(object sender, EventArgs e)
         {

@@ -366,9 +366,9 @@ namespace Firmware_Updater
                             }
                             // Byte 1 of the reply minus 0x80 is used as the index of the echoed
                             // projectMode. For example, 0x83 means bytes 3 and 4 must equal
-                            // projectMode and busKey.
+                            // projectMode and busKey. An index outside the reply is a mismatch.
                             int count = executeISPData[1] - 0x80;
-                            if ((executeISPData[count] == projectMode) && (executeISPData[count + 1] == busKey))
+                            if (count >= 0 && count + 1 < executeISPData.Length && (executeISPData[count] == projectMode) && (executeISPData[count + 1] == busKey))
                             {
                                 return true;
                             }
@@ -426,9 +426,10 @@ namespace Firmware_Updater
 
                 Logger.LogArray("prepareForISP read result", buf);
                 // The status byte sits one before the index given by byte 1 minus 0x80. For
-                // example, 0x84 means buf[3] must be 0x01.
+                // example, 0x84 means buf[3] must be 0x01. An index outside the reply is a failed
+                // attempt.
                 int count = buf[1] - 0x80 - 1;
-                if (buf[count] == 0x1) //success
+                if (count >= 0 && count < buf.Length && buf[count] == 0x1) //success
                 {
                     return true;
                 }
@@ -794,8 +795,7 @@ namespace Firmware_Updater
 
             // Both extension cases are listed as separate filters.
             openFileDialog_fileSelect.Filter = "(*.upg)|*.upg|(*.UPG)|*.UPG";
-            openFileDialog_fileSelect.ShowDialog();
-            if (!string.IsNullOrEmpty(openFileDialog_fileSelect.FileName))
+            if (openFileDialog_fileSelect.ShowDialog() == DialogResult.OK && !string.IsNullOrEmpty(openFileDialog_fileSelect.FileName))
             {
                 upgFilePath = openFileDialog_fileSelect.FileName;
                  this.label_filePathContent.Text = upgFilePath;
@@ -1117,6 +1117,7 @@ namespace Firmware_Updater
             Marshal.StructureToPtr(devBroadcastDeviceInterface, devBroadcastDeviceInterfaceBuffer, true);
 
             notificationHandle = RegisterDeviceNotification(windowHandle, devBroadcastDeviceInterfaceBuffer, DEVICE_NOTIFY_WINDOW_HANDLE);
+            Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
             USBEventRegistered = true;
         }
 

@@ -201,12 +201,12 @@ namespace Firmware_Updater
                         return result;
                     }
                 }
-                // A failed address write is only logged. The read still runs and its result
-                // decides the return value.
+                // A failed address write ends the read, which would start from the old pointer.
                 result = RtkIspApi.HID_i2cwrite(subAddr, 1, (byte)(myUcSlave << 1), byI2CSpeed);
                 if (result != 0)
                 {
                     Logger.LogLine("RTK ReadI2C write Fail:" + result + " 0x" + myUcSlave.ToString("x2") + " 0x" + ucSub.ToString("x2"));
+                    return result;
                 }
             }
             if (ApHubHandshakeVal)

@@ -73,8 +73,11 @@ namespace Firmware_Updater
 
             int progress = progress_start + (progress_end - progress_start) / 10;
             worker.ReportProgress(progress, FirmWareUpdateForm.stringRM.GetString("UPDATING"));
-            // The return value is ignored, so later steps use whatever image holds.
-            getImage(ref binreader, binLength);
+            if (!getImage(ref binreader, binLength))
+            {
+                FirmWareUpdateForm.runWorkerResult |= FirmWareUpdateForm.ERR_UPDATE;
+                return false;
+            }
 
             progress = progress_start + (progress_end - progress_start) * 2 / 10;
             worker.ReportProgress(progress, FirmWareUpdateForm.stringRM.GetString("UPDATING"));

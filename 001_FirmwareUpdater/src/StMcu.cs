@@ -113,7 +113,7 @@ namespace Firmware_Updater
             this.cmd.crc = 0xFF;	// Computes the CRC of pages of flash memory			
         }
 
-        public StMcu(ref HidDevice hiddev)
+        public StMcu(ref HidDevice hiddev) : this()
         {
             this.dev = hiddev;
         }
@@ -195,9 +195,9 @@ namespace Firmware_Updater
 						Logger.LogArray("0xFE 0x00 0x00 0x01 read:",reading,0,32);
 						
 						// reading[1] is taken as 0x80 plus the reply length. Five of those bytes
-						// are header, and the version text starts at offset 7. Zero bytes are
-						// skipped.
-						for (int i=0; i<(reading[1]-0x80-5);i++)
+						// are header, and the version text starts at offset 7, up to the end of
+						// reading. Zero bytes are skipped.
+						for (int i=0; i<(reading[1]-0x80-5) && 7+i<reading.Length;i++)
 						{
 							if (reading[7+i] != 0)
 								verSB.Append(Convert.ToChar(reading[7+i]));
