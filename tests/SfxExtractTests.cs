@@ -62,6 +62,14 @@ namespace Tests
             Assert.True(Directory.Exists(logs));
             string args = File.ReadAllLines(Path.Combine(dest, "LogQ.txt")).Single(l => l.StartsWith("args:"));
             Assert.Equal("args:-n S2722QC -p \"C:/Fabrikam/firmware/S2722QC/S2722QC\" -r invoker -e 12 -l -f \"" + logs + "\"", args);
+
+            // a model with no folder: the failed copy's code, not a crash in the cleanup
+            Assert.Equal(10, TestHelpers.Run(TestHelpers.Sfx, "-n S2722QD -sfxname x", work));
+            // no model name: the current folder is not removed
+            string bare = TestHelpers.TempDir();
+            File.WriteAllText(Path.Combine(bare, "keep.txt"), "");
+            Assert.Equal(10, TestHelpers.Run(TestHelpers.Sfx, "-sfxname x", bare));
+            Assert.True(File.Exists(Path.Combine(bare, "keep.txt")));
         }
 
         [Theory]

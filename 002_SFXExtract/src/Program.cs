@@ -30,13 +30,13 @@ namespace SFXExtract
 
             for (int i = 0; i < args.Length; i++)
             {
-                if (args[i].Equals("-n"))
+                if (args[i].Equals("-n") && i < args.Length - 1)
                 {
                     Model = args[i + 1];
                 }
                 else if (args[i].Equals("-r"))
                 { runAs = "-r admin"; }
-                else if (args[i].Equals("-sfxname"))
+                else if (args[i].Equals("-sfxname") && i < args.Length - 1)
 
                 { sfxPath = args[i + 1]; }
                 else if (args[i].Equals("-sfxpar") && i < args.Length - 1 && args[i + 1].Length != 0)
@@ -126,8 +126,8 @@ namespace SFXExtract
                                    + Path.DirectorySeparatorChar + "firmware"
                                    + Path.DirectorySeparatorChar, Model);
             // In silent or quiet mode the updater runs from the package's own folder instead of
-            // the fixed firmware folder.
-            if (silentMode.Length != 0)
+            // the fixed firmware folder; without the sfx name the fixed folder stays.
+            if (silentMode.Length != 0 && sfxPath.Length != 0)
             {
                 desDir = Path.GetDirectoryName(sfxPath);
             }
@@ -169,8 +169,13 @@ namespace SFXExtract
             }
             finally
             {
-                // The extracted source is always removed, whether the updater succeeded or not.
-                DirectoryDelete(sourceDir);
+                // The extracted source is always removed, whether the updater succeeded or not. A
+                // source that is missing or cannot be removed leaves the exit code as it is.
+                // Without a model name the source is the current folder itself, which is kept.
+                if (Model.Length != 0)
+                {
+                    try { DirectoryDelete(sourceDir); } catch { }
+                }
                 System.GC.WaitForPendingFinalizers();
             }
         }
