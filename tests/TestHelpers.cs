@@ -11,9 +11,9 @@ namespace Tests
     static class TestHelpers
     {
         public static readonly string Root = FindRoot();
-        public static readonly string UpdaterDir = Path.Combine(Root, "001_FirmwareUpdater", "bin", "Debug", "net48");
+        public static readonly string UpdaterDir = Path.Combine(Root, "FirmwareUpdater", "bin", "Debug", "net48");
         public static readonly string Updater = Path.Combine(UpdaterDir, "Firmware Updater.exe");
-        public static readonly string Sfx = Path.Combine(Root, "002_SFXExtract", "bin", "Debug", "net48", "SFXExtract.exe");
+        public static readonly string Sfx = Path.Combine(Root, "SFXExtract", "bin", "Debug", "net48", "SFXExtract.exe");
         public static readonly string Monitors = Path.Combine(Root, "stubs", "monitors");
 
         static string FindRoot()
