@@ -27,20 +27,20 @@ namespace Firmware_Updater {
                         if (dev.NoStopReadI2C(0x37, 0x51, null, 0, data, 11) == 0) {
                             Logger.LogArray("Read command", cmd);
                             Logger.LogArray("Read result:", data, 0, 11);
-                            // data[9] holds the maker ID. 'b' is the only success. 'd' and 'e'
-                            // fall through and retry. 'c', 'f' and 't' stop right away with
-                            // ERR_SI. Any other value also retries, and after 3 tries the result
-                            // is false without any error flag.
+                            // data[9] holds the maker ID. SI_Ralrivo ('b') is the only success.
+                            // 'd' and 'e' fall through and retry. The other makers ('c', 'f' and
+                            // 't') stop right away with ERR_SI. Any other value also retries, and
+                            // after 3 tries the result is false without any error flag.
                             MID = data[9];
                             switch (MID) {
                                 case (byte)'d':
                                 case (byte)'e':
                                     break;
-                                case (byte)'b':
+                                case SI_Ralrivo:
                                     return true;
-                                case (byte)'c':
-                                case (byte)'f':
-                                case (byte)'t':
+                                case SI_BRISALIO:
+                                case SI_CALTANOR:
+                                case SI_FENTAREL:
                                     runWorkerResult |= ERR_SI;
                                     Logger.LogLine("SI is not Ralrivo");
                                     return false;                                
@@ -337,10 +337,7 @@ namespace Firmware_Updater {
                         if (MODEL_MAPPING.TryGetValue(MID, out model)) {
                             Monitor.model = model;
                             setMonitorInfo();
-                            if (hidDevMatched(Monitor.hub_to_scaler))
-                                return true;
-                            else
-                                return false;
+                            return hidDevMatched(Monitor.hub_to_scaler);
                         }
                     }
                 }
@@ -371,7 +368,7 @@ namespace Firmware_Updater {
                                 Logger.LogArray("Read command", cmd2);
                                 Logger.LogArray("Read result:", data, 0, 11);
                                 Byte version = data[8];
-                                Byte tmp = data[9];
+                                Byte build = data[9];
                                 String X = "";
                                 String scalertype="";
                                 String YY = "";
@@ -417,10 +414,8 @@ namespace Firmware_Updater {
                                 // a decimal number padded to at least two digits. For example,
                                 // version 0x43 with data[9] = 7 and scaler 0x05 gives "M2B307".
                                 // Values of 100 or more give three digits.
-                                flash_type = version & 0x0F;
-                                YY = flash_type.ToString("X1");
-                                flash_type = Convert.ToInt32(tmp);
-                                ZZZ = flash_type.ToString().PadLeft(2, '0');
+                                YY = (version & 0x0F).ToString("X1");
+                                ZZZ = build.ToString().PadLeft(2, '0');
                                 Monitor.upg_version = X + scalertype + "B" + YY + ZZZ;
                                 // Bit 7 of data[8] puts a leading "T" before the string.
                                 // compareVersion finds its fields from the "B", so this prefix
@@ -470,8 +465,7 @@ namespace Firmware_Updater {
                     if (dev.NoStopReadI2C(0x37, 0x51, null, 0, data, 9) == 0) {
                         Logger.LogArray("Read command", cmd);                        
                         Logger.LogArray("Read result:", data, 0, 9);
-                        Byte tmp = data[7];                        
-                        Monitor.panel = tmp;
+                        Monitor.panel = data[7];
 
                         // A panel value of 0 is treated as no answer and retried up to 20 times.
                         if(Monitor.panel != 0)
@@ -485,8 +479,6 @@ namespace Firmware_Updater {
         public bool getServiceTag() {            
             byte[] cmd = new byte[] { 0x85, 0x01, 0xFE, 0x03, 0x00, 0x06, 0x40 };            
             byte[] data = new byte[32];
-            StringBuilder result = new StringBuilder();
-            result.Length = 0;            
             if (dev.WriteI2C(0x37, 0x51, cmd, cmd.Length) != 0)
                 return false;
             Thread.Sleep(500);
@@ -501,7 +493,7 @@ namespace Firmware_Updater {
             int length = data[1] - 0x80 - 5; // 5 for (little endian)(2) (group#)(1) (category#)(1) (status)(1)
             if (length != 7)
                 return false;
-            Monitor.service_tag = (Encoding.Default).GetString(data, offset, length);
+            Monitor.service_tag = Encoding.Default.GetString(data, offset, length);
             return true;
         }
 
@@ -703,11 +695,11 @@ namespace Firmware_Updater {
                     // Function 1 and function 2 choose different I2C addresses. Any other function
                     // leaves ret false, though the device is still closed.
                     switch (Monitor.mcus[index].function) {
-                        case 1: //Numicron Big firmware
-                            ret = new NumicroMcu(ref dev, 0x60).Version(ref Monitor, index);
+                        case (byte)ChipDefine.MAIN: //Numicron Big firmware
+                            ret = new NumicroMcu(ref dev, (byte)ChipDefine.NUMICRO_MAIN).Version(ref Monitor, index);
                             break;
-                        case 2: //Numicron Small firmware
-                            ret = new NumicroMcu(ref dev, 0x70).Version(ref Monitor, index);
+                        case (byte)ChipDefine.SECONDARY: //Numicron Small firmware
+                            ret = new NumicroMcu(ref dev, (byte)ChipDefine.NUMICRO_SEC).Version(ref Monitor, index);
                             break;
                     }
                     dev.closeDevice();
@@ -936,7 +928,7 @@ namespace Firmware_Updater {
             int length = data[1] - 0x80 - 5; // 5 for (little endian)(2) (group#)(1) (category#)(1) (status)(1)
             if (length <= 0)
                 return null;
-            return (Encoding.Default).GetString(data, 7, length);
+            return Encoding.Default.GetString(data, 7, length);
         }
 
         public int compareVersion(string new_version, string old_version) {
