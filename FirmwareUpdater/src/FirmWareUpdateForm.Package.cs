@@ -33,8 +33,8 @@ namespace Firmware_Updater
             for (int i = 0; i < length; ++i)
             {
                 readbyte = UPGreader.ReadByte();
-                PartSum += Convert.ToInt32(readbyte);
-                TotalSum += Convert.ToInt32(readbyte);
+                PartSum += readbyte;
+                TotalSum += readbyte;
                 if (readbyte != 0xFF)
                 {
                     sb.Append(Convert.ToChar(readbyte));
@@ -46,8 +46,8 @@ namespace Firmware_Updater
         private byte readByteInfo(ref BinaryReader UPGreader, ref int PartSum, ref int TotalSum)
         {
             byte readbyte = UPGreader.ReadByte();
-            PartSum += Convert.ToInt32(readbyte);
-            TotalSum += Convert.ToInt32(readbyte);
+            PartSum += readbyte;
+            TotalSum += readbyte;
             return readbyte;
         }
 
@@ -57,8 +57,8 @@ namespace Firmware_Updater
             for (int i = 0; i < length; ++i)
             {
                 readbyte = UPGreader.ReadByte();
-                PartSum += Convert.ToInt32(readbyte);
-                TotalSum += Convert.ToInt32(readbyte);
+                PartSum += readbyte;
+                TotalSum += readbyte;
             }
         }
 
@@ -69,8 +69,8 @@ namespace Firmware_Updater
             for (int i = 0; i < 2; ++i)
             {
                 readbyte = UPGreader.ReadByte();
-                PartSum += Convert.ToInt32(readbyte);
-                TotalSum += Convert.ToInt32(readbyte);
+                PartSum += readbyte;
+                TotalSum += readbyte;
                 sb.Insert(0, readbyte.ToString("X2"));
             }
             return sb.ToString();
@@ -85,8 +85,8 @@ namespace Firmware_Updater
             {
                 readbyte = UPGreader.ReadByte();
                 bytes[i] = readbyte;
-                PartSum += Convert.ToInt32(readbyte);
-                TotalSum += Convert.ToInt32(readbyte);
+                PartSum += readbyte;
+                TotalSum += readbyte;
             }
 
             return BitConverter.ToInt32(bytes, 0);
@@ -99,8 +99,8 @@ namespace Firmware_Updater
             for (int i = 0; i < 16; ++i)
             {
                 readbyte = UPGreader.ReadByte();
-                partSum += Convert.ToInt32(readbyte);
-                TotalSum += Convert.ToInt32(readbyte);
+                partSum += readbyte;
+                TotalSum += readbyte;
 
                 if (((readbyte >> 4) & 0x0F) != 0)
                 {
@@ -127,24 +127,24 @@ namespace Firmware_Updater
         {
             switch (bin.type)
             {
-                case 0x80: //hub
-                case 0x90: //hub
-                case 0xA0: //hub
-                case 0xC0: //mcu-module
-                case 0xD0: //hub
+                case TYPE_CODEC_SYNAPTICS:
+                case TYPE_CAMERA_SUNPLUS:
+                case TYPE_TBT_INTEL:
+                case TYPE_HUB_RTK:
+                case TYPE_PD_TI:
                     infoAddr.version_startAddr = bin.startAddr + bin.infoAddr;
                     infoAddr.version_endAddr = infoAddr.version_startAddr + bin.infoLength[0] - 1;
                     break;
 
-                case 0xB0: //master scaler and adapter bin
-                case 0xB2: //master scaler and adapter bin
-                case 0xB3: //master scaler and adapter bin
+                case TYPE_MCU_ST:
+                case TYPE_MCU_RTK:
+                case TYPE_MCU_NUVOTON:
                     infoAddr.function_startAddr = bin.startAddr + bin.infoAddr;
                     infoAddr.version_startAddr = infoAddr.function_startAddr + 1;
                     infoAddr.version_endAddr = infoAddr.version_startAddr + bin.infoLength[1] - 1;
                     break;
 
-                case 0xB1: //master scaler bin
+                case TYPE_MCU_TI:
                     infoAddr.function_startAddr = bin.startAddr + bin.infoAddr;
                     infoAddr.version_startAddr = infoAddr.function_startAddr + 1;
                     infoAddr.version_endAddr = infoAddr.version_startAddr + bin.infoLength[1] - 1;
@@ -152,9 +152,9 @@ namespace Firmware_Updater
                     infoAddr.mcuchecksum_endAddr = infoAddr.mcuchecksum_startAddr + bin.infoLength[2] - 1;
                     break;
 
-                case 0xE2: //slave scaler and pd bin
-                case 0xE3: //bridge scaler
-                case 0xF3: //slave scaler
+                case TYPE_MASTER_SCALER_MTK:
+                case TYPE_MASTER_SCALER_RTK:
+                case TYPE_SLAVE_SCALER_RTK:
                     infoAddr.model_startAddr = bin.startAddr + bin.infoAddr;
                     infoAddr.model_endAddr = infoAddr.model_startAddr + bin.infoLength[0] - 1;
                     infoAddr.version_startAddr = infoAddr.model_endAddr + 1;
@@ -181,8 +181,8 @@ namespace Firmware_Updater
                 readbyte = UPGreader.ReadByte();
                 parseBinInfo(ref bin, ref sb, readbyte, NextPos, ref infoAddr);
                 NextPos += 1;
-                BinSum += Convert.ToInt32(readbyte);
-                TotalSum += Convert.ToInt32(readbyte);
+                BinSum += readbyte;
+                TotalSum += readbyte;
             }
         }
 
@@ -208,7 +208,7 @@ namespace Firmware_Updater
                 pos += 8;
                 UPG.format_version = readByteInfo(ref UPGreader, ref TotalSum, ref checksum);
                 pos += 1;
-                if (UPG.format_version > 2)
+                if (UPG.format_version > UPG_FORMAT_VERSION)
                     return ERR_CHECKSUM;
 
                 BinCount = readByteInfo(ref UPGreader, ref TotalSum, ref checksum);
@@ -355,12 +355,12 @@ namespace Firmware_Updater
             {
                 switch (bin.type)
                 {
-                    case 0xA0:  //hub
-                    case 0xD0:  //hub
+                    case TYPE_TBT_INTEL:
+                    case TYPE_PD_TI:
                         sb.Insert(0, readbyte.ToString("X2"));
                         break;
-                    case 0xB1:  //master scaler bin
-                    case 0xC0:  //mcu-module
+                    case TYPE_MCU_TI:
+                    case TYPE_HUB_RTK:
                         sb.Append(readbyte.ToString("X2"));
                         break;
                     default:
