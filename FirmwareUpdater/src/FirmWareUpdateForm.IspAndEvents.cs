@@ -14,9 +14,9 @@ namespace Firmware_Updater
         /// </summary>
         private bool openHIDandGetScaler(string name, byte busSpeed)
         {
-            // busSpeed 255 is passed to openDevice as 0; every caller in this file passes 255.
-            // Short-circuiting means dev is only opened once the device is matched and fetched.
-            if (hidDevMatched(name) == false || getHIDDevice(devs[done_Index]) == false || dev.openDevice((busSpeed == 255) ? (byte)0 : busSpeed) == false)
+            // A DEFAULT bus speed is opened as STANDARD. Short-circuiting means dev is only
+            // opened once the device is matched and fetched.
+            if (hidDevMatched(name) == false || getHIDDevice(devs[done_Index]) == false || dev.openDevice((busSpeed == (byte)ChipDefine.DEFAULT) ? (byte)ChipDefine.STANDARD : busSpeed) == false)
             { 
                 return false;
             }
@@ -222,7 +222,7 @@ namespace Firmware_Updater
 
             if (ISPModeEntered) return true;
 
-            if (openHIDandGetScaler(Monitor.hub_to_scaler, 255) == false)
+            if (openHIDandGetScaler(Monitor.hub_to_scaler, (byte)ChipDefine.DEFAULT) == false)
             {
                 // ERR_NOTDETECTED is added only when no earlier error is recorded, so the first
                 // failure decides the reported message.
@@ -279,7 +279,7 @@ namespace Firmware_Updater
                 return false;
             }
 
-            if (openHIDandGetScaler(Monitor.hub_to_scaler, 255) == false)
+            if (openHIDandGetScaler(Monitor.hub_to_scaler, (byte)ChipDefine.DEFAULT) == false)
             {
                 if (runWorkerResult == SUCCESS) { runWorkerResult |= ERR_NOTDETECTED; }
                 return false;
@@ -367,8 +367,8 @@ namespace Firmware_Updater
                             // Byte 1 of the reply minus 0x80 is used as the index of the echoed
                             // projectMode. For example, 0x83 means bytes 3 and 4 must equal
                             // projectMode and busKey. An index outside the reply is a mismatch.
-                            int count = executeISPData[1] - 0x80;
-                            if (count >= 0 && count + 1 < executeISPData.Length && (executeISPData[count] == projectMode) && (executeISPData[count + 1] == busKey))
+                            int echoIndex = executeISPData[1] - 0x80;
+                            if (echoIndex >= 0 && echoIndex + 1 < executeISPData.Length && (executeISPData[echoIndex] == projectMode) && (executeISPData[echoIndex + 1] == busKey))
                             {
                                 return true;
                             }
@@ -428,8 +428,8 @@ namespace Firmware_Updater
                 // The status byte sits one before the index given by byte 1 minus 0x80. For
                 // example, 0x84 means buf[3] must be 0x01. An index outside the reply is a failed
                 // attempt.
-                int count = buf[1] - 0x80 - 1;
-                if (count >= 0 && count < buf.Length && buf[count] == 0x1) //success
+                int statusIndex = buf[1] - 0x80 - 1;
+                if (statusIndex >= 0 && statusIndex < buf.Length && buf[statusIndex] == 0x1) //success
                 {
                     return true;
                 }
@@ -803,13 +803,13 @@ namespace Firmware_Updater
             else
                 return;
 
-            // Starting init with argument 1 while it is busy would throw, so a new file is only
+            // Starting init with CHECK_UPG while it is busy would throw, so a new file is only
             // loaded when the worker is idle.
             if (backgroundWorker_init.IsBusy == false)
             {
                 this.setBtnBrowseDisabled();
                 this.setBtnupdateDisabled();
-                this.backgroundWorker_init.RunWorkerAsync(1);
+                this.backgroundWorker_init.RunWorkerAsync(CHECK_UPG);
             }
         }
 
@@ -1039,8 +1039,8 @@ namespace Firmware_Updater
         }
 
         /// <summary>
-        /// Ends one device's run and either starts init with argument 6 for the next hub or closes
-        /// Fm. master_scaler is dropped so the next device builds its own.
+        /// Ends one device's run and either starts init with CHECK_MONITOR | INITIALIZE for the next
+        /// hub or closes Fm. master_scaler is dropped so the next device builds its own.
         /// </summary>
         private void CloseTimeout()
         {
@@ -1052,7 +1052,7 @@ namespace Firmware_Updater
                 Logger.LogLine("devs conut = " + devs.Count + " done_inedx = " + done_Index);
                 // With ERR_SI set, result logging is skipped and the run moves straight to the
                 // next device.
-                if (devs.Count > 0 && done_Index < devs.Count - 1) { this.backgroundWorker_init.RunWorkerAsync(6); return; }
+                if (devs.Count > 0 && done_Index < devs.Count - 1) { this.backgroundWorker_init.RunWorkerAsync(CHECK_MONITOR | INITIALIZE); return; }
                 Fm.Close();
                 return;
             }
@@ -1076,9 +1076,9 @@ namespace Firmware_Updater
                 Logger.logISPMessage(Environment.ExitCode);
                 // Hubs are re-enumerated after a failure. If the count changed, the list is
                 // cleared so no further devices are attempted.
-                int count = devs.Count;
+                int devCount = devs.Count;
                 getHIDDevices();
-                if (count != devs.Count)
+                if (devCount != devs.Count)
                 {
                     //Hub disappear
                     Logger.LogLine("hub disappear, force abort multiple ISP");
@@ -1095,7 +1095,7 @@ namespace Firmware_Updater
             // run ends by closing Fm. The next device's pass starts without this one's result.
             runWorkerResult = SUCCESS;
             if (devs.Count > 0 && done_Index < devs.Count - 1)
-                this.backgroundWorker_init.RunWorkerAsync(6);
+                this.backgroundWorker_init.RunWorkerAsync(CHECK_MONITOR | INITIALIZE);
             else
                 Fm.Close();
         }

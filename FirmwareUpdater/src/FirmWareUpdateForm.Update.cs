@@ -444,10 +444,10 @@ namespace Firmware_Updater
                     switch (Monitor.hubs[i].chip)
                     {
                         case "RTS5409S":
-                            hub = new RtkHubHid(16700, 45167, Monitor.service_tag);
+                            hub = new RtkHubHid(0x413C, 0xB06F, Monitor.service_tag);
                             break;
                         case "RTS5488":
-                            hub = new RtkHubHid(16700, 45166, Monitor.service_tag);
+                            hub = new RtkHubHid(0x413C, 0xB06E, Monitor.service_tag);
                             break;
                         case "RTS5409E":
                             hub = bin.secureType == (byte)ChipDefine.RTK_SEC ? new RtkHubI2CRtkSecure(ref dev) : new RtkHubI2C(ref dev);
@@ -807,11 +807,11 @@ namespace Firmware_Updater
                 worker.ReportProgress(100, stringRM.GetString("UPDATING"));
                 Thread.Sleep(1000 * 60);
                 Monitor = new MonitorInfo();
-                int num = devs.Count;
+                int devCount = devs.Count;
                 getHIDDevices();
                 // A change in the HID device count after the reboot ends the run as success with
                 // USER_ERR_REBOOT as the exit code. The device list is cleared.
-                if (num != devs.Count)
+                if (devCount != devs.Count)
                 {
                     //multiple ISP, force to abort this time
                     runWorkerResult = SUCCESS;
