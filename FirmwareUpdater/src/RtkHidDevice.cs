@@ -283,15 +283,15 @@ namespace Firmware_Updater
         /// </summary>
         public int HID_enablehighclockmode(byte byValue)
         {
-            return (RtkIspApi.HID_enablehighclockmode(byValue));
+            return RtkIspApi.HID_enablehighclockmode(byValue);
         }
         public int HID_i2cblockeraseflash()
         {
-            return (RtkIspApi.HID_i2cblockeraseflash());
+            return RtkIspApi.HID_i2cblockeraseflash();
         }
         public int HID_i2cblockwriteflash(UInt32 dwAddr, byte[] pBuffer, UInt16 wLength)
         {
-            return (RtkIspApi.HID_i2cblockwriteflash(dwAddr, pBuffer, wLength));
+            return RtkIspApi.HID_i2cblockwriteflash(dwAddr, pBuffer, wLength);
         }
 
         /// <summary>
@@ -300,17 +300,17 @@ namespace Firmware_Updater
         /// </summary>
         public int HID_MST_i2cblockverify(byte bySlaveAddr, UInt32 dwStartAddr, byte[] pVdCmdPool, byte byVdCmdPoolLen, byte[] pPublicKey, byte[] pSignature)
         {
-            return ((RtkIspApi.HID_MST_i2cblockverify((byte)(bySlaveAddr << 1), byI2CSpeed, 0x00, 0x00000000, dwStartAddr, pVdCmdPool, byVdCmdPoolLen, pPublicKey, pSignature)));
+            return RtkIspApi.HID_MST_i2cblockverify((byte)(bySlaveAddr << 1), byI2CSpeed, 0x00, 0x00000000, dwStartAddr, pVdCmdPool, byVdCmdPoolLen, pPublicKey, pSignature);
         }
 
         public int HID_RTK_i2cblockverify(byte bySlaveAddr, byte byRTKScalarCRC8, byte byOption, UInt32 dwAddrOffset, UInt32 dwStartAddr, byte[] pPublicKey, byte[] pSignature)
         {
-            return ((RtkIspApi.HID_RTK_i2cblockverify((byte)(bySlaveAddr << 1), byI2CSpeed, byRTKScalarCRC8, byOption, dwAddrOffset, dwStartAddr, pPublicKey, pSignature)));
+            return RtkIspApi.HID_RTK_i2cblockverify((byte)(bySlaveAddr << 1), byI2CSpeed, byRTKScalarCRC8, byOption, dwAddrOffset, dwStartAddr, pPublicKey, pSignature);
         }
 
         public int HID_i2cblockstatus(byte[] pI2CStatus)
         {
-            return (RtkIspApi.HID_i2cblockstatus(pI2CStatus));
+            return RtkIspApi.HID_i2cblockstatus(pI2CStatus);
         }
 
         /// <summary>

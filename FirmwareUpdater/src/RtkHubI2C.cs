@@ -130,7 +130,7 @@ namespace Firmware_Updater
                 FirmWareUpdateForm.runWorkerResult |= FirmWareUpdateForm.ERR_VERIFY;
                 return false;
             }
-            worker.ReportProgress(Convert.ToInt32(progress_end), FirmWareUpdateForm.stringRM.GetString("UPDATING")); //report 100%
+            worker.ReportProgress(progress_end, FirmWareUpdateForm.stringRM.GetString("UPDATING")); //report 100%
             Logger.LogLine("RtkHubI2CUpdate End:" + DateTime.Now.ToString("HH:mm:ss tt"));
             return true;
         }

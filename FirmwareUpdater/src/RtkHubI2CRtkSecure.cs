@@ -24,13 +24,12 @@ namespace Firmware_Updater
             image = new byte[packetCount * dataLength];
             try
             {
-                int pos;
                 for(int index = 0; index < binLength-64; index += packetLength)
                 {
                     // The offset is read with BitConverter, which uses machine byte order. An
                     // offset that puts the block past the end of image throws, and the method
                     // returns false.
-                    pos = BitConverter.ToInt32(secureBin, index);
+                    int pos = BitConverter.ToInt32(secureBin, index);
                     Buffer.BlockCopy(secureBin, index + 4, image, pos, dataLength);
                 }
             }

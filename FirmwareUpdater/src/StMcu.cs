@@ -31,8 +31,8 @@ namespace Firmware_Updater
         public const byte STM32_CMD_CRC  = 0xA1;
         public const byte STM32_CMD_ERR  = 0xFF;
 
-        public static readonly byte I2C_SLAVE = (byte)0x39;
-        public static readonly byte I2C_VERSION_SLAVE = (byte)0x37;
+        public static readonly byte I2C_SLAVE = 0x39;
+        public static readonly byte I2C_VERSION_SLAVE = 0x37;
 
         public static readonly int STM32_MAX_TX_FRAME = 0x100;
         public static readonly int STM32_MAX_RX_FRAME = 0x100;
@@ -441,7 +441,7 @@ namespace Firmware_Updater
 
             if (len < 2)
             {
-                Logger.LogLine("Only " + Convert.ToInt32(len).ToString() + " bytes sent in the PID, unknown/unsupported device");
+                Logger.LogLine("Only " + len + " bytes sent in the PID, unknown/unsupported device");
                 return false;
             }
 
@@ -450,7 +450,7 @@ namespace Firmware_Updater
 
             if (len > 2)
             {
-                Logger.LogLine("his bootloader returns  " + Convert.ToInt32(len).ToString() + " extra bytes in PID");
+                Logger.LogLine("his bootloader returns  " + len + " extra bytes in PID");
 
                 for (int i = 2; i <= len; i++)
                 {
