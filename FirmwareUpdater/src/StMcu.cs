@@ -134,7 +134,7 @@ namespace Firmware_Updater
             for (int i = 0; i < 5; i++)
             {
                 // cmd to enter stm32f373 firmware update mode
-                if (this.dev.WriteI2C(I2C_VERSION_SLAVE, 81, cmd, cmd.Length) != 0)
+                if (this.dev.WriteI2C(I2C_VERSION_SLAVE, 0x51, cmd, cmd.Length) != 0)
                 {
                     Logger.LogLine("STM32 enterISP write Fail");
                     return false;
@@ -142,7 +142,7 @@ namespace Firmware_Updater
                 Thread.Sleep(500);
 
                 // check STM32f373 mode status
-                if (this.dev.WriteI2C(I2C_VERSION_SLAVE, 81, cmd_status, cmd_status.Length) != 0)
+                if (this.dev.WriteI2C(I2C_VERSION_SLAVE, 0x51, cmd_status, cmd_status.Length) != 0)
                 {
                     Logger.LogLine("STM32 check mux status write Fail");
                     return false;
@@ -187,10 +187,10 @@ namespace Firmware_Updater
                 }
 
                 verSB.Length = 0;
-                if (this.dev.WriteI2C(I2C_VERSION_SLAVE, 81, cmd, cmd.Length) == 0)
+                if (this.dev.WriteI2C(I2C_VERSION_SLAVE, 0x51, cmd, cmd.Length) == 0)
                 {
                     Thread.Sleep(500);
-					if (this.dev.NoStopReadI2C(I2C_VERSION_SLAVE, 81, null, 0,reading,reading.Length) == 0)
+					if (this.dev.NoStopReadI2C(I2C_VERSION_SLAVE, 0x51, null, 0,reading,reading.Length) == 0)
                     {
 						Logger.LogArray("0xFE 0x00 0x00 0x01 read:",reading,0,32);
 						
@@ -626,7 +626,7 @@ namespace Firmware_Updater
         {
             byte[] buflen = new byte[1];
             byte[] ack = new byte[1];
-            buflen[0] = (byte)0x00;
+            buflen[0] = 0x00;
 			int t = 0;
 
             while (t <= STM32_RESYNC_TIMEOUT*2)
