@@ -154,11 +154,11 @@ namespace SFXExtract
                 // The "runas" verb asks the shell to start the process elevated.
                 if (runAs.Equals("-r admin")) { startInfo.Verb = "runas"; }
 
-                Process cl = Process.Start(startInfo);
+                Process updater = Process.Start(startInfo);
 
-                cl.WaitForExit();
+                updater.WaitForExit();
 
-                Environment.ExitCode = cl.ExitCode;
+                Environment.ExitCode = updater.ExitCode;
             }
             catch (Exception e)
             {
